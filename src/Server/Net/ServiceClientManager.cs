@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Alvotia.EasySocket.Common;
+
+namespace Alvotia.EasySocket.Server.Net {
+    public class ServiceClientManager {
+        /// <summary>
+        /// Clients are keyed by Name. Adding a second client with the same name overwrites the map
+        /// entry but leaves both in the list.
+        /// </summary>
+        private readonly Dictionary<string, AsyncServiceClient> _clientByName = new Dictionary<string, AsyncServiceClient>();
+        public readonly List<AsyncServiceClient> _clients = new List<AsyncServiceClient>();
+
+        public virtual void AddClient(AsyncServiceClient client) {
+            lock (this) {
+                _clientByName[client.Name] = client;
+                _clients.Add(client);
+            }
+        }
+
+        public virtual void RemoveClient(AsyncServiceClient client) {
+            lock (this) {
+                // The list entry is removed only when the name was mapped.
+                if (_clientByName.Remove(client.Name)) {
+                    _clients.Remove(client);
+                }
+            }
+        }
+
+        public void EachClient(string type, Action<AsyncServiceClient> action) {
+            lock (this) {
+                _clients.ForEach(l => {
+                    if (l.Type != type) return;
+                    action(l);
+                });
+            }
+        }
+
+        /// <summary>
+        /// Assumes every client has an AsyncServiceConnection with ServerInfo set. A client without
+        /// one throws a NullReferenceException.
+        /// </summary>
+        public AsyncServiceClient GetClient(string name, int clusterId) {
+            lock (this) {
+				var client = _clients.Find (l => {
+					var connection = l.Connection as AsyncServiceConnection;
+					return l.Name == name && connection.ServerInfo.Cluster.Id == clusterId;
+				});
+                return client;
+            }
+        }
+
+        public AsyncServiceClient GetClient(string name) {
+            lock (this) {
+                return Util.GetValueOrDefault(_clientByName, name);
+            }
+        }
+
+        public virtual void DisconnectClients() {
+            lock (this) {
+                // The keys are copied first so that Disconnect callbacks that remove clients do
+                // not break the enumeration.
+                foreach (var key in _clientByName.Keys.ToList()) {
+                    var client = _clientByName[key];
+                    client.Disconnect();
+                }
+            }
+        }
+    }
+}
