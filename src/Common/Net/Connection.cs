@@ -316,7 +316,7 @@ namespace Alvotia.EasySocket.Common.Net
             ReceivedQueue.Clear();
         }
 
-        protected void CloseSocket(Exception exception)
+        protected void CloseSocket(Exception exception = null)
         {
             Stop();
             if (OnDisconnectedHandler != null)

@@ -85,6 +85,13 @@ namespace Alvotia.EasySocket.Common.Net
         object Body { get; set; }
     }
 
+    /// <summary>
+    /// Marker for the classes a dispatcher creates per service: XxxService and XxxCallback.
+    /// </summary>
+    public interface IProcessor
+    {
+    }
+
     public interface IDispatcher
     {
         void Dispath(IConnection connection, IPacket packet);

@@ -308,4 +308,12 @@ namespace Alvotia.EasySocket.Common.Net
                 MType, command.FullInfo, Id, UserId, Error, BodyDesc);
         }
     }
+
+    /// <summary>
+    /// Packet id choices for a request; None (0) lets CreatePacket take the connection's next id.
+    /// </summary>
+    public enum PacketOption : ushort
+    {
+        None = 0
+    }
 }

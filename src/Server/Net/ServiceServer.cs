@@ -226,7 +226,7 @@ namespace Alvotia.EasySocket.Server.Net
             try
             {
                 // Reads LocalEndPoint and MaxConnections, so Init must have run first.
-                Log.GetLogger("DEF ").InfoFormat("[Net] server start {0} maxconnections:{1} ClusterId:{2}", this.LocalEndPoint, this.MaxConnections, this.Config.ClusterId);
+                Log.GetLogger("DEF ").InfoFormat("[Net] server start {0} maxconnections:{1} ClusterId:{2}", this.LocalEndPoint, this.MaxConnections, this.ServerConfig.Cluster.Id);
 
                 this.ListenSocket = new Socket(this.LocalEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 this.ListenSocket.Bind(this.LocalEndPoint);
@@ -264,10 +264,8 @@ namespace Alvotia.EasySocket.Server.Net
             if (this.ListenSocket != null)
             {
                 this.ListenSocket.Close();
+                // The loop thread sees no listen socket and ends after its current pass.
                 this.ListenSocket = null;
-                // Kills the loop thread even if a packet is half handled. This happens only when a
-                // listen socket existed.
-                this._netLoopThread.Abort();
             }
 
             this.FiniService();
@@ -478,7 +476,7 @@ namespace Alvotia.EasySocket.Server.Net
         /// </summary>
         protected virtual void LoopHandlePacket()
         {
-            while (true)
+            while (this.ListenSocket != null)
             {
                 // The count is read once, so packets that arrive during this pass wait for the
                 // next one. That bounds how long a pass can run.
