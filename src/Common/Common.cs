@@ -573,10 +573,7 @@ namespace Alvotia.EasySocket.Common
 		public const long LatinPuncEnd = (0xC2L << 8) + 0xBFL;
 		public const long LatinPuncMultiply = (0xC3L << 8) + 0x97L;
 		public const long LatinPuncDivid = (0xC3L << 8) + 0xB7L;
-		/// <summary>
-		/// Digits start at '1', so '0' is counted as punctuation.
-		/// </summary>
-		public const long AsciiNumberStart = 0x30L + 0x01L;
+		public const long AsciiNumberStart = 0x30L;
 		public const long AsciiNumberEnd = 0x30L + 0x09L;
 		public const long AsciiAlphaUpperStart = 0x41L;
 		public const long AsciiAlphaUpperEnd = 0x5AL;

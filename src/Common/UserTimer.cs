@@ -27,7 +27,7 @@ namespace Alvotia.EasySocket.Common
                 {
                     TimerManager.Instance.Remove(id);
                 }
-                id = TimerManager.Instance.AddDelay(delayMs, action, null, null);
+                id = TimerManager.Instance.AddDelay(delayMs, action, data1, data2);
                 _allTimers[kind] = id;
                 return true;
             }

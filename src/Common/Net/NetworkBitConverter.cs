@@ -83,10 +83,7 @@ namespace Alvotia.EasySocket.Common.Net
 
         public static ulong ToUint64(byte[] value, int startIndex)
         {
-            // Reverses the bytes in the caller's array in place, so the source buffer is changed
-            // after this call.
-            Array.Reverse(value, startIndex, 8);
-            return BitConverter.ToUInt64(value, startIndex);
+            return (ulong) ToInt64(value, startIndex);
         }
 
         public static long ToInt64(byte[] value, int startIndex)

@@ -75,9 +75,6 @@ namespace Alvotia.EasySocket.Common.Net
                 Connection.OnDisconnectedHandler -= OnDisconnectedHandler;
                 Connection.Close();
                 Connection = null;
-                // After Disconnect the listener is gone, so this client cannot be connected again
-                // without setting SocketListener.
-                SocketListener = null;
                 Log.GetLogger().InfoFormat("close client {0}", _remote);
                 if (_reconnectTimerId!=0)
                 {

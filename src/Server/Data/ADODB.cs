@@ -160,8 +160,8 @@ namespace Alvotia.EasySocket.Server.Data
         {
             Transaction t;
             // Only one transaction is active per connection. A nested call gets a Transaction
-            // built on null so it does not start a second one.
-            if (this._CurrentTransaction == null)
+            // built on null so it does not start a second one; a finished one no longer counts.
+            if (this._CurrentTransaction == null || this._CurrentTransaction.DbTransaction == null)
             {
                 t = new Transaction(this.Connection);
                 this._CurrentTransaction = t;

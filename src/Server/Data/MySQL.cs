@@ -90,12 +90,6 @@ namespace Alvotia.EasySocket.Server.Data
         {
             try
             {
-                DataSet dataSet = new DataSet();
-                PrepareCommand(Command, sql, _params);
-                IDbDataAdapter dataAdapter = _CreateDataAdaptar(Command);
-                dataAdapter.Fill(dataSet);
-                // The query runs twice here: once into the unused dataSet above and again through
-                // SelectTable.
                 return SelectTable(sql, _params).Rows;
             }
             catch (Exception e)

@@ -24,8 +24,8 @@ namespace Alvotia.EasySocket.Server.Data
 
         protected override long _ExecuteInsert(IDbCommand command)
         {
-            // Returns the affected row count, not the new rowid, unlike the MySQL version.
-            return command.ExecuteNonQuery();
+            command.ExecuteNonQuery();
+            return ((SQLiteConnection) command.Connection).LastInsertRowId;
         }
 
         protected override void _AddParam(IDbCommand command, object param)

@@ -39,6 +39,9 @@ namespace Alvotia.EasySocket.Server.Data
             }
         }
 
+        /// <summary>
+        /// A finished transaction drops its DbTransaction, so its connection can begin another.
+        /// </summary>
         public void Dispose()
         {
             if (!_Committed)
@@ -48,6 +51,7 @@ namespace Alvotia.EasySocket.Server.Data
                     DbTransaction.Rollback();
                 }
             }
+            DbTransaction = null;
         }
 
         void _Commit()
@@ -55,6 +59,7 @@ namespace Alvotia.EasySocket.Server.Data
             if (DbTransaction != null)
             {
                 DbTransaction.Commit();
+                DbTransaction = null;
             }
         }
     }

@@ -62,9 +62,6 @@ namespace Alvotia.EasySocket.Server.Net {
 
         public void Clear() {
             lock (_pool) {
-                // Clear also zeroes Capacity, so IsFull reports true afterward until Capacity is
-                // set again.
-                Capacity = 0;
                 _pool.Clear();
             }
         }
