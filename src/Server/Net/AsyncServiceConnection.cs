@@ -91,8 +91,14 @@ namespace Alvotia.EasySocket.Server.Net {
             var conn = (AsyncServiceConnection) e.UserToken;
             if (conn != null && e.BytesTransferred > 0 && e.SocketError == SocketError.Success) {
                 // The data is handed off before the next read, because the same buffer in e is
-                // reused by ReceiveAsync.
-                conn.OnReceived(e.Buffer, e.Offset, e.BytesTransferred);
+                // reused by ReceiveAsync. A bad packet length closes the connection.
+                try {
+                    conn.OnReceived(e.Buffer, e.Offset, e.BytesTransferred);
+                } catch (System.Exception ex) {
+                    Listener.OnException(conn, ex);
+                    CloseSocketByAsyncEvent(e);
+                    return;
+                }
                 //循环读
                 var willRaiseEvent = conn.Socket.ReceiveAsync(e);
                 // A synchronous completion returns false and raises no event, so it is handled
