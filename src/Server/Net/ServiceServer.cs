@@ -348,8 +348,6 @@ namespace Alvotia.EasySocket.Server.Net
 
             // 包处理对象
             this.SetConnectionAsyncEventArg(client);
-            // Receive args must be attached before Start, which presumably begins receiving.
-            client.Start();
 
             // 回调
             this.ConnectionMgr.Add(client);
@@ -357,6 +355,10 @@ namespace Alvotia.EasySocket.Server.Net
             // The client is added before the callback, so the callback can already look it up in
             // ConnectionMgr.
             this.OnClientConnected(client);
+
+            // Receive args must be attached before Start, which begins receiving. It comes after
+            // the registration, so a connection that its first packet closes is also unregistered.
+            client.Start();
 
             Log.GetLogger("DEF ").InfoFormat("[Net] {0} connected, total:{1}", client.RemoteEndPoint, this.ConnectionMgr.Count);
 
