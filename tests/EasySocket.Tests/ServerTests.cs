@@ -84,43 +84,49 @@ namespace Alvotia.EasySocket.Tests
         {
             var manager = StartServer();
             var server = (TestServer)manager.Server;
-
-            // A bad packet length closes the connection, and the server goes on accepting.
-            using (var raw = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 })
+            try
             {
-                raw.Connect(ServerEndPoint);
-                raw.Send(new byte[] { 0, 0, 0, 5 });
-                Assert.Equal(0, raw.Receive(new byte[4]));
+                // A bad packet length closes the connection, and the server goes on accepting.
+                var count = ServerManager.ConnectionMgr.Count;
+                using (var raw = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 })
+                {
+                    raw.Connect(ServerEndPoint);
+                    raw.Send(new byte[] { 0, 0, 0, 5 });
+                    Assert.Equal(0, raw.Receive(new byte[4]));
+                }
+                WaitFor(() => ServerManager.ConnectionMgr.Count == count);
+
+                var connects = server.Connects;
+                var client = Connect(out var pump);
+                WaitFor(() => server.Connects == connects + 1);
+
+                var answers = new Dictionary<string, string>();
+                var errors = new Dictionary<string, ushort>();
+                foreach (var name in new[] { "Say", "Fail", "Secret", "Missing", "Boom" })
+                {
+                    client.Connection.RequestAsync<string>("Echo." + name, "x", r => answers[name] = r,
+                        (e, body) => { errors[name] = e; answers[name] = (string)body; });
+                }
+                WaitFor(() => answers.Count == 5, pump);
+                Assert.Equal("x", answers["Say"]);
+                Assert.Equal(42, errors["Fail"]);
+                Assert.Equal("failed x", answers["Fail"]);
+                Assert.Equal(ErrorCodes.IsNotAuthed, errors["Secret"]);
+                Assert.Equal(ErrorCodes.NotFindPkgHandler, errors["Missing"]);
+                Assert.Equal(ErrorCodes.RuntimeException, errors["Boom"]);
+
+                var serverSide = ServerManager.ConnectionMgr.GetConnection(client.Connection.Local.ToString());
+                client.Connection.RequestAsync<string>("Echo.Silent", "later");
+                WaitFor(() => serverSide.PendingPacketCout() == 1);
+
+                var disconnects = server.Disconnects;
+                client.Disconnect();
+                WaitFor(() => server.Disconnects == disconnects + 1);
             }
-
-            var connects = server.Connects;
-            var client = Connect(out var pump);
-            WaitFor(() => server.Connects == connects + 1);
-
-            var answers = new Dictionary<string, string>();
-            var errors = new Dictionary<string, ushort>();
-            foreach (var name in new[] { "Say", "Fail", "Secret", "Missing", "Boom" })
+            finally
             {
-                client.Connection.RequestAsync<string>("Echo." + name, "x", r => answers[name] = r,
-                    (e, body) => { errors[name] = e; answers[name] = (string)body; });
+                StopServer(manager);
             }
-            WaitFor(() => answers.Count == 5, pump);
-            Assert.Equal("x", answers["Say"]);
-            Assert.Equal(42, errors["Fail"]);
-            Assert.Equal("failed x", answers["Fail"]);
-            Assert.Equal(ErrorCodes.IsNotAuthed, errors["Secret"]);
-            Assert.Equal(ErrorCodes.NotFindPkgHandler, errors["Missing"]);
-            Assert.Equal(ErrorCodes.RuntimeException, errors["Boom"]);
-
-            var serverSide = ServerManager.ConnectionMgr.GetConnection(client.Connection.Local.ToString());
-            client.Connection.RequestAsync<string>("Echo.Silent", "later");
-            WaitFor(() => serverSide.PendingPacketCout() == 1);
-
-            var disconnects = server.Disconnects;
-            client.Disconnect();
-            WaitFor(() => server.Disconnects == disconnects + 1);
-
-            StopServer(manager);
             Assert.True(server.Finished);
             var listener = new TcpListener(IPAddress.Any, Config.Instance.Server.Port);
             listener.Start();
