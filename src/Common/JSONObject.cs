@@ -40,7 +40,7 @@ namespace Alvotia.EasySocket.Common
                 SkipSpace(str, ref pos);
                 if (pos != str.Length) throw new FormatException("unexpected text at " + pos);
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException)
             {
                 if (strict) throw new FormatException("invalid JSON: " + e.Message, e);
                 _type = Type.NULL;

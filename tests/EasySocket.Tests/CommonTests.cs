@@ -341,6 +341,7 @@ namespace Alvotia.EasySocket.Tests
             Assert.Contains("\n\t\t1,", pretty);
             Assert.Equal(compact, new JSONObject(pretty).Print(false));
             Assert.Equal("null", new JSONObject("{oops").Print(false));
+            Assert.Equal("null", new JSONObject("\"\\u12").Print(false));
             Assert.Throws<FormatException>(() => new JSONObject("[1] 2", -2, false, true));
         }
     }
