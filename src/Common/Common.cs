@@ -89,8 +89,7 @@ namespace Alvotia.EasySocket.Common
 		}
 
 		/// <summary>
-		/// Stars overwrite the UTF-8 bytes in place, so part of a multi-byte character may become
-		/// '*' before dest is decoded. This returns -1 with dest unchanged when nothing is loaded.
+		/// This returns -1 with dest unchanged when nothing is loaded.
 		/// </summary>
 		public int DirtyReplace(string msg, out string dest)
 		{
@@ -483,7 +482,7 @@ namespace Alvotia.EasySocket.Common
 						}
 						else if (outbuf2[m] == '-')
 						{
-							if (!(m - 1 < outbuf2[1] || !Utf8Punc.IS_ASCII_ALPHA(outbuf2[m - 1])) || !(m - 2 < outbuf2[1] || !Utf8Punc.IS_ASCII_ALPHA(outbuf2[m - 2])))
+							if (!(m - 1 < 0 || !Utf8Punc.IS_ASCII_ALPHA(outbuf2[m - 1])) || !(m - 2 < 0 || !Utf8Punc.IS_ASCII_ALPHA(outbuf2[m - 2])))
 								outbuf2[m] = (byte)'*';
 						}
 

@@ -35,6 +35,8 @@ namespace Alvotia.EasySocket.Tests
 
             Assert.Equal(1, detect.DirtyReplace("so B.a-d!", out var starred));
             Assert.Equal("so *.*-*!", starred);
+            Assert.Equal(1, detect.DirtyReplace("ｂ.ａ.ｄ", out starred));
+            Assert.Equal("***.***.***", starred);
             Assert.Equal(0, detect.DirtyReplace("fine", out starred));
             Assert.Equal(-1, detect.DirtyCheck(new string('x', 1001)));
 
