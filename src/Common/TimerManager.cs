@@ -167,9 +167,9 @@ namespace Alvotia.EasySocket.Common
                 {
                     cb.Callback(cb.Data1, cb.Data2);
                 }
-                catch (TargetInvocationException e)
+                catch (Exception e)
                 {
-                    Console.WriteLine("timeout callback exception {0}\n{1}", e.InnerException.Message, e.InnerException.StackTrace);
+                    Console.WriteLine("timeout callback exception {0}\n{1}", e.Message, e.StackTrace);
                 }
             }
 

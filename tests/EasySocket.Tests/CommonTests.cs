@@ -124,6 +124,8 @@ namespace Alvotia.EasySocket.Tests
             timers.RemoveAll();
             var fired = new List<string>();
             var once = timers.AddDelay(0, () => fired.Add("delay"));
+            // A callback that throws keeps neither Check nor the timers after it from running.
+            timers.AddDelay(0, () => throw new InvalidOperationException("thrown"));
             timers.AddAt(Date.NowTimestamp - 1, (a, b) => fired.Add("at " + a + b), "x", "y");
             var repeat = timers.AddRepeatTimer(0, 2, 5, (a, b) => fired.Add("repeat"));
             var later = timers.AddDelay(60000, (a, b) => fired.Add("later"));
