@@ -226,7 +226,7 @@ namespace Alvotia.EasySocket.Common
         /// </summary>
         public static string ValidNameFormat(string name)
         {
-            name = Regex.Replace(name.Trim(' '), "\\s+", " ");
+            name = Regex.Replace(name, "\\s+", " ").Trim(' ');
             if (name.Length == 0)
             {
                 return null;

@@ -231,6 +231,8 @@ namespace Alvotia.EasySocket.Tests
             Assert.Throws<ArgumentException>(() => "1x".ParseDuration());
             Assert.Matches("^[a-zA-Z0-9]{8}$", StringUtils.RandomString(8));
             Assert.Equal("a b", StringUtils.ValidNameFormat("  a \t  b "));
+            Assert.Equal("Bob", StringUtils.ValidNameFormat("\tBob\t"));
+            Assert.Null(StringUtils.ValidNameFormat(" \t "));
             Assert.Null(StringUtils.ValidNameFormat("a\u0001"));
             Assert.True(StringUtils.IsVaildString("玩家_1"));
             Assert.False(StringUtils.IsVaildString("a b"));
