@@ -64,9 +64,9 @@ namespace Alvotia.EasySocket.Tests
             Assert.Equal(new List<string> { "a", "b", "c", "once", "kept", "after" },
                 db.ReadToList($"SELECT name FROM {table} ORDER BY id", null, r => r.GetString("name")));
             Assert.Equal(6, db.Run($"UPDATE {table} SET name = 'x'"));
-            // Positional last: MySql.Data keeps a command's positional mode after Parameters.Clear.
             var id = db.Insert($"INSERT INTO {table} (name) VALUES (?)", new object[] { "positional" });
             Assert.Equal("positional", db.SelectOne($"SELECT name FROM {table} WHERE id = ?", new object[] { id })["name"]);
+            Assert.Equal("positional", db.SelectOne($"SELECT name FROM {table} WHERE id = @id", new { id })["name"]);
             db.Run($"DROP TABLE {table}");
         }
 

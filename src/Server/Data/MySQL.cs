@@ -191,6 +191,14 @@ namespace Alvotia.EasySocket.Server.Data
         /// </summary>
         protected void PrepareCommand(IDbCommand command, string sql, object _params)
         {
+            // MySql.Data keeps a command's positional mode after Parameters.Clear, so a command
+            // that held parameters is replaced before a named statement can reach it.
+            if (command.Parameters.Count > 0)
+            {
+                _command.Dispose();
+                _command = null;
+                command = Command;
+            }
             command.CommandText = sql;
             command.Parameters.Clear();
             if (_params != null) AssignParams(command, _params);
