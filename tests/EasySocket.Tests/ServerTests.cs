@@ -144,6 +144,13 @@ namespace Alvotia.EasySocket.Tests
                 Assert.True(ServerManager.SendToServer("center", "Echo.Tell", "via link"));
                 Assert.False(ServerManager.SendToServer("nowhere", "Echo.Tell", "lost"));
                 WaitFor(() => Told("via link") && Heard("heard via link"));
+                // A received packet over 1024 bytes goes on whole, as ServiceBase.SendToServer(serverName) sends it.
+                var protocol = new Protocol(new ServiceFile(TestServiceFile));
+                var large = new string('l', 1025);
+                var bytes = NetworkBitConverter.ConvertToByteArray(new ServicePacket(protocol)
+                    { Cmd = protocol.GetCmdFullId("Echo.Tell"), BType = ServicePacket.BodyType.String, Body = large }.Serialize());
+                Assert.True(ServerManager.SendToServer("center", (ServicePacket)protocol.Deserialize(bytes, 0, bytes.Length)));
+                WaitFor(() => Told(large));
 
                 var client = Connect(out var pump);
                 var connection = ServerManager.ConnectionMgr.GetConnection(client.Connection.Local.ToString());

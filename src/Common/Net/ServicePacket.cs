@@ -115,8 +115,8 @@ namespace Alvotia.EasySocket.Common.Net
             {
                 try
                 {
-                    BodyBuffer = Util.DecompressBytes(buf, offeset, size);
-                    DeserializeBody(BodyBuffer, 0, BodyBuffer.Length);
+                    var body = Util.DecompressBytes(buf, offeset, size);
+                    DeserializeBody(body, 0, body.Length);
                 }
                 catch (Exception ex)
                 {
