@@ -61,20 +61,45 @@ namespace Alvotia.EasySocket.Common
                 else
                 {
                     // Feeds input on another task so this thread can drain stdout; this avoids a
-                    // pipe deadlock.
+                    // pipe deadlock. A failed input action is logged, and stdin is still closed.
                     Task.Run(() =>
                     {
-                        inputAction(process.StandardInput);
+                        try
+                        {
+                            inputAction(process.StandardInput);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.GetLogger("DEF ").ErrorFormat("command:{0} input error:{1}", cmd.Exe, e.Message);
+                        }
                         process.StandardInput.Close();
                     });
                 }
 
+                // Stderr is drained on another task while stdout is read, so a process that writes a
+                // lot to stderr does not stall.
+                var error = Task.Run(() =>
+                {
+                    if (errorAction != null)
+                    {
+                        errorAction(process.StandardError);
+                    }
+                    else
+                    {
+                        process.StandardError.ReadToEnd();
+                    }
+                });
+
                 if (commands.Any())
                 {
                     // The next process's input action copies this process's stdout; the recursion
-                    // returns only after all later stages exit.
-                    ExeCommands(commands, outputAction,
-                        writer => { process.StandardOutput.BaseStream.CopyTo(writer.BaseStream); }, errorAction);
+                    // returns only after all later stages exit. The copy closes this stdout when it
+                    // ends, so this process is not left writing to a stage that exited early.
+                    ExeCommands(commands, outputAction, writer =>
+                    {
+                        using (var output = process.StandardOutput.BaseStream)
+                            output.CopyTo(writer.BaseStream);
+                    }, errorAction);
                 }
                 else
                 {
@@ -88,13 +113,7 @@ namespace Alvotia.EasySocket.Common
                     }
                 }
 
-                // Stderr is read only after stdout is fully consumed, so a process that writes a
-                // lot to stderr can stall.
-                if (errorAction != null)
-                {
-                    errorAction(process.StandardError);
-                }
-
+                error.GetAwaiter().GetResult();
                 process.WaitForExit();
             }
         }

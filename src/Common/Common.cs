@@ -988,13 +988,21 @@ namespace Alvotia.EasySocket.Common
 						request.Abort();
 						return;
 					}
-					using (var stream = response.GetResponseStream())
+					// A body that fails to arrive leaves the failure response.
+					try
 					{
-						res.Status = response.StatusCode;
-						res.Bytes = Util.ReadBytes(stream);
-						res.Text = Encoding.UTF8.GetString(res.Bytes);
-						SafeResponseInvoke(action, res);
+						using (var stream = response.GetResponseStream())
+						{
+							res.Bytes = Util.ReadBytes(stream);
+							res.Text = Encoding.UTF8.GetString(res.Bytes);
+							res.Status = response.StatusCode;
+						}
 					}
+					catch (Exception e)
+					{
+						LogError(string.Format("GetAsync  url:{0} Exception:{1}", url, e.Message));
+					}
+					SafeResponseInvoke(action, res);
 					response.Close();
 					request.Abort();
 				}, null);
@@ -1061,8 +1069,8 @@ namespace Alvotia.EasySocket.Common
 		{
 			var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 			httpWebRequest.Method = "POST";
-			StringUtils.WriteUtf8String(httpWebRequest.GetRequestStream(), content);
 			httpWebRequest.ContentType = contentType;
+			StringUtils.WriteUtf8String(httpWebRequest.GetRequestStream(), content);
 			httpWebRequest.Timeout = timeOutSeconds * 1000;
 			var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 			if (httpWebResponse.StatusCode != HttpStatusCode.OK)

@@ -135,8 +135,7 @@ namespace Alvotia.EasySocket.Common
         private readonly DateTime _startTime = new DateTime(2019, 3, 1, 0, 0, 0, DateTimeKind.Utc);
         private readonly int _workerId;
         /// <summary>
-        /// The sequence is shared and not locked, so concurrent Uid calls can produce duplicate
-        /// ids.
+        /// Shared by every Uid call, which reads and advances it under lock(this).
         /// </summary>
         private int _sequence;
 
@@ -155,10 +154,14 @@ namespace Alvotia.EasySocket.Common
         {
             // A start time later than now gives a negative delta and Allocate throws.
             long deltaSeconds = (long)(DateTime.UtcNow - _startTime).TotalSeconds;
-            long uid = BitsAllocator.Allocate(deltaSeconds, this._workerId, this._sequence);
-            // The sequence wraps to 0 after its maximum and is not reset when the second changes,
-            // so more than 524288 calls in one second repeat ids.
-            if (++this._sequence > this.BitsAllocator.GetMaxSequence()) _sequence = 0;
+            long uid;
+            lock (this)
+            {
+                uid = BitsAllocator.Allocate(deltaSeconds, this._workerId, this._sequence);
+                // The sequence wraps to 0 after its maximum and is not reset when the second changes,
+                // so more than 524288 calls in one second repeat ids.
+                if (++this._sequence > this.BitsAllocator.GetMaxSequence()) _sequence = 0;
+            }
             return uid;
         }
 

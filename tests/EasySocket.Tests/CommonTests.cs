@@ -100,10 +100,25 @@ namespace Alvotia.EasySocket.Tests
                 new Command { Exe = "sort" },
                 new Command { Exe = "sh", Args = "-c \"tr a-z A-Z; echo done >&2\"" }
             };
-            Command.ExeCommands(commands, r => output = r.ReadToEnd(), w => w.Write("b\na\n"), r => error += r.ReadToEnd());
+            Command.ExeCommands(commands, r => output = r.ReadToEnd(), w => w.Write("b\na\n"), r =>
+            {
+                var text = r.ReadToEnd();
+                lock (commands) error += text;
+            });
             Assert.Equal("A\nB\n", output);
             Assert.Equal("done\n", error);
             Assert.Empty(commands);
+
+            // Much stderr, read or not, and a later stage that exits early stall no stage.
+            void Finishes(Action run) => Assert.True(System.Threading.Tasks.Task.Run(run).Wait(10000), "stalled");
+            var loud = "-c \"head -c 300000 /dev/zero >&2; echo out\"";
+            Finishes(() => Command.ExeCommands(new List<Command> { new Command { Exe = "sh", Args = loud } }));
+            Finishes(() => Command.ExeCommands(new List<Command> { new Command { Exe = "sh", Args = loud } },
+                r => output = r.ReadToEnd(), null, r => error = r.ReadToEnd()));
+            Assert.Equal(("out\n", 300000), (output, error.Length));
+            Finishes(() => Command.ExeCommands(new List<Command> { new Command { Exe = "yes" }, new Command { Exe = "head", Args = "-n 1" } },
+                r => output = r.ReadToEnd()));
+            Assert.Equal("y\n", output);
         }
 
         [Fact]
@@ -205,6 +220,9 @@ namespace Alvotia.EasySocket.Tests
             var generator = new UidGenerator(5);
             var uid = generator.Uid();
             Assert.NotEqual(uid, generator.Uid());
+            var concurrent = new System.Collections.Concurrent.ConcurrentBag<long>();
+            System.Threading.Tasks.Parallel.For(0, 200000, _ => concurrent.Add(generator.Uid()));
+            Assert.Equal(concurrent.Count, concurrent.Distinct().Count());
             Assert.Equal(5, (uid >> UidGenerator.SequenceBits) & ((1 << UidGenerator.WorkerIdBits) - 1));
             var expected = (long)(DateTime.UtcNow - new DateTime(2019, 3, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             Assert.InRange(generator.GetDeltaSeconds(uid), expected - 5, expected);

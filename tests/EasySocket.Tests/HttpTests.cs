@@ -23,11 +23,14 @@ namespace Alvotia.EasySocket.Tests
             WaitFor(() => res != null);
             Assert.Equal((HttpStatusCode.NotFound, "no"), (res.Status, res.Text));
 
-            res = null;
-            HTTP.GetAsync(r => res = r, $"http://127.0.0.1:{FreePort()}/", null);
-            WaitFor(() => res != null);
-            Assert.Equal(HttpStatusCode.BadGateway, res.Status);
-            Assert.Null(res.Text);
+            foreach (var failing in new[] { $"http://127.0.0.1:{FreePort()}/", http.Url + "dropped" })
+            {
+                res = null;
+                HTTP.GetAsync(r => res = r, failing, null);
+                WaitFor(() => res != null);
+                Assert.Equal(HttpStatusCode.BadGateway, res.Status);
+                Assert.Null(res.Text);
+            }
 
             HTTP.RestResponse rest = null;
             HTTP.RestGetAsync(r => rest = r, http.Url + "json", new Dictionary<string, object> { { "q", "a b" } });

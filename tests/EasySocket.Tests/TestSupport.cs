@@ -99,7 +99,7 @@ namespace Alvotia.EasySocket.Tests
 
     /// <summary>
     /// An HttpListener on loopback: /text answers "hello", /json echoes the method, query and body
-    /// as JSON, /missing is 404 and /accepted is 202.
+    /// as JSON, /missing is 404, /accepted is 202 and /dropped closes the connection mid-body.
     /// </summary>
     public sealed class LocalHttp : IDisposable
     {
@@ -135,8 +135,10 @@ namespace Alvotia.EasySocket.Tests
                 : path == "/text" ? "hello" : "no";
             var bytes = System.Text.Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
+            if (path == "/dropped") context.Response.ContentLength64 = 100;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            if (path == "/dropped") context.Response.Abort();
+            else context.Response.Close();
         }
 
         public void Dispose()
