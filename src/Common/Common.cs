@@ -1175,6 +1175,7 @@ namespace Alvotia.EasySocket.Common
 		{
 			lock (_pingDict)
 			{
+				((System.Net.NetworkInformation.Ping)sender).Dispose();
 				var address = (string)e.UserState;
 				// Failed or timed-out pings are recorded as -1. The callback fires once, inside
 				// the lock, after every address has reported.

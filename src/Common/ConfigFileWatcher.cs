@@ -41,13 +41,16 @@ namespace Alvotia.EasySocket.Common
                 _configWatcher.EnableRaisingEvents = true;
             }
 
-            if (!_configFileWatchHandlers.TryGetValue(filename, out fileWatchHandlers))
+            lock (_configFileWatchHandlers)
             {
-                fileWatchHandlers = new List<ConfigFileHandler>();
-                _configFileWatchHandlers.Add(filename, fileWatchHandlers);
+                if (!_configFileWatchHandlers.TryGetValue(filename, out fileWatchHandlers))
+                {
+                    fileWatchHandlers = new List<ConfigFileHandler>();
+                    _configFileWatchHandlers.Add(filename, fileWatchHandlers);
+                }
+                // The same handler can be registered twice and is then called twice.
+                fileWatchHandlers.Add(handler);
             }
-            // The same handler can be registered twice and is then called twice.
-            fileWatchHandlers.Add(handler);
         }
 
         /// <summary>
@@ -61,7 +64,14 @@ namespace Alvotia.EasySocket.Common
             // be registered in escaped form to match.
             var filename = uri.MakeRelativeUri(new Uri(e.FullPath)).ToString();
             List<ConfigFileHandler> handlers;
-            if (_configFileWatchHandlers.TryGetValue(filename, out handlers))
+            // The handlers are copied under the lock, so a handler registered meanwhile waits for
+            // the next event.
+            lock (_configFileWatchHandlers)
+            {
+                if (_configFileWatchHandlers.TryGetValue(filename, out handlers))
+                    handlers = new List<ConfigFileHandler>(handlers);
+            }
+            if (handlers != null)
             {
                 foreach (var handler in handlers)
                 {

@@ -166,10 +166,19 @@ namespace Alvotia.EasySocket.Common
                         if (assembly.FullName != assemblyName)
                             continue;
                     }
-                    var types = assembly.GetTypes();
+                    Type[] types;
+                    try
+                    {
+                        types = assembly.GetTypes();
+                    }
+                    catch (System.Reflection.ReflectionTypeLoadException e)
+                    {
+                        // The types that did load are still searched; the others are null.
+                        types = e.Types;
+                    }
                     foreach (var type in types)
                     {
-                        if (!type.IsClass || !type.IsSubclassOf(parenType))
+                        if (type == null || !type.IsClass || !type.IsSubclassOf(parenType))
                             continue;
                         list.Add(type);
                     }
