@@ -52,9 +52,11 @@ namespace Alvotia.EasySocket.Tests
             Assert.Throws<ArgumentException>(() => Protocol.Cmd((ushort)0x0999));
 
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, "<services><service id='0A' name='S'><command id='0B' name='C' input='' output='' /></service></services>");
+            File.WriteAllText(file, "<services><service id='0A' name='S'><command id='0B' name='C' input='' output='' />" +
+                "<command id='0C' name='D' input='' /></service></services>");
             Assert.Equal(ServiceFile.DefaultTimeout, new ServiceFile(file)["S.C"].Timeout);
             Assert.Equal(0x0A0B, new ServiceFile(file)["S.C"].FullId);
+            Assert.False(new ServiceFile(file)["S.D"].NeedResponse);
             File.WriteAllText(file, "<services><service id='0A' name='S' timeout='soon' /></services>");
             Assert.Throws<FormatException>(() => new ServiceFile(file));
         }
@@ -120,6 +122,26 @@ namespace Alvotia.EasySocket.Tests
                 socket.Send(new byte[] { 0, 0, 0, 5 });
                 WaitFor(() => disconnected, bad.ProcessPackets);
             }
+
+            // Authed while a send is in flight leaves the queued packet until that send is done.
+            var sender = new TcpClient();
+            sender.Connect((IPEndPoint)peer.LocalEndpoint);
+            var link = new AsyncServiceConnection(sender.Client, new TestServer(), null);
+            link.InitSocketAsyncEventArgs(new SocketAsyncEventArgs(), new SocketAsyncEventArgs());
+            var first = Packet("Types.Bin", new byte[16 << 20], ServicePacket.MessageType.Notify, false);
+            var second = Packet("Echo.Said", "second", ServicePacket.MessageType.Notify, false);
+            var expected = Bytes(first).Concat(Bytes(second)).ToArray();
+            Assert.True(link.SendAsync(first));
+            Assert.True(link.SendAsync(second));
+            link.Authed();
+            using (var receiver = peer.AcceptTcpClient())
+            {
+                var received = new byte[expected.Length];
+                receiver.GetStream().ReadTimeout = 5000;
+                receiver.GetStream().ReadExactly(received, 0, received.Length);
+                Assert.Equal(expected, received);
+            }
+            sender.Close();
             peer.Stop();
         }
 

@@ -47,6 +47,10 @@ namespace Alvotia.EasySocket.Tests
                 var blocking = Task.Run(() => client.Connection.Request<string>("Echo.Say", "block"));
                 WaitFor(() => blocking.IsCompleted, pump);
                 Assert.Equal("block", blocking.Result);
+                // A command without an output type has no answer to wait for.
+                var oneWay = Task.Run(() => client.Connection.Request<string>("Echo.Tell", "one way"));
+                WaitFor(() => oneWay.IsCompleted && Told("one way"), pump);
+                Assert.Null(oneWay.Result);
 
                 var server = (TestServer)manager.Server;
                 Assert.False(client.Connection.Notify("Echo.Said", "early"));
@@ -77,6 +81,24 @@ namespace Alvotia.EasySocket.Tests
             {
                 StopServer(manager);
             }
+
+            // A client disconnected while it retried retries again once its next connect fails.
+            var later = new IPEndPoint(IPAddress.Loopback, FreePort());
+            var retrying = new ClientManager(later, TestServiceFile);
+            retrying.Client.ReconnectInterval = 50;
+            var failures = 0;
+            var up = false;
+            retrying.Events.OnConnected = (ok, message) => { if (ok) up = true; else failures++; };
+            retrying.Connect(later);
+            WaitFor(() => failures == 1, retrying.ProcessPackets);
+            retrying.Disconnect();
+            retrying.Connect(later);
+            WaitFor(() => failures == 2, retrying.ProcessPackets);
+            var listener = new TcpListener(later);
+            listener.Start();
+            WaitFor(() => up, () => { retrying.ProcessPackets(); TimerManager.Instance.Check(); });
+            retrying.Disconnect();
+            listener.Stop();
         }
 
         [Fact]

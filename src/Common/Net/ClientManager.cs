@@ -84,12 +84,12 @@ namespace Alvotia.EasySocket.Common.Net
 
         public void OnConnected(IConnection connection, bool success, string message)
         {
-            QueueAction(() => { Events.OnConnected(success, message); });
+            QueueAction(() => { Events.OnConnected?.Invoke(success, message); });
         }
 
         public void OnDisconnected(IConnection connection)
         {
-            QueueAction(() => { Events.OnDisconnected(); });
+            QueueAction(() => { Events.OnDisconnected?.Invoke(); });
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Alvotia.EasySocket.Common.Net
 
         public void OnNetworkBroken(IConnection connection)
         {
-            QueueAction(() => { Events.OnNetworkBrokened(); });
+            QueueAction(() => { Events.OnNetworkBrokened?.Invoke(); });
         }
 
         public void OnSendCallback(IConnection connection, IPacket packet, bool isSuccess)
@@ -130,12 +130,12 @@ namespace Alvotia.EasySocket.Common.Net
 
         void OnHandleError(ServiceConnection connection, ServicePacket packet)
         {
-            QueueAction(() => { Events.OnError(packet); });
+            QueueAction(() => { Events.OnError?.Invoke(packet); });
         }
 
         void OnBeforeHandler(ServiceConnection connection, ServicePacket packet)
         {
-            QueueAction(() => { Events.OnBeforeInvokeHandler(packet); });
+            QueueAction(() => { Events.OnBeforeInvokeHandler?.Invoke(packet); });
         }
     }
 }

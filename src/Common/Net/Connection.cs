@@ -279,9 +279,9 @@ namespace Alvotia.EasySocket.Common.Net
                 if (!IsAuthed)
                     return;
 
-                // Skips when the socket is gone and a packet is still marked in flight; otherwise
-                // sends the next queued packet.
-                if (!Socket.Connected && CurSendpacket != null)
+                // Skips when the socket is gone or a packet is still in flight; otherwise sends the
+                // next queued packet.
+                if (Socket == null || !Socket.Connected || CurSendpacket != null)
                     return;
 
                 if (SendPacketQueue.Count == 0)
@@ -298,26 +298,38 @@ namespace Alvotia.EasySocket.Common.Net
 
         /// <summary>
         /// Socket is nulled before notifying, so a second Stop does not notify twice. Queued,
-        /// unsent packets are dropped.
+        /// unsent packets are dropped. The state changes under the lock that SendAsync takes; the
+        /// listener is told outside it.
         /// </summary>
         protected virtual void Stop()
         {
-            if (Socket != null)
+            Socket socket;
+            lock (this)
             {
-                Socket.Close();
+                socket = Socket;
                 Socket = null;
+                IsAuthed = false;
+                CurSendpacket = null;
+                _cachedReceivedLen = 0;
+                _cachedPkgExpectedLen = 0;
+                SendPacketQueue.Clear();
+                ReceivedQueue.Clear();
+            }
+            if (socket != null)
+            {
+                socket.Close();
                 Listener.OnDisconnected(this);
             }
-            IsAuthed = false;
-            CurSendpacket = null;
-            _cachedReceivedLen = 0;
-            _cachedPkgExpectedLen = 0;
-            SendPacketQueue.Clear();
-            ReceivedQueue.Clear();
         }
 
+        /// <summary>
+        /// Does nothing once the socket is gone, so a late failure does not report the disconnect
+        /// again.
+        /// </summary>
         protected void CloseSocket(Exception exception = null)
         {
+            if (Socket == null)
+                return;
             Stop();
             if (OnDisconnectedHandler != null)
             {
@@ -362,6 +374,8 @@ namespace Alvotia.EasySocket.Common.Net
             }
             catch (Exception ex)
             {
+                if (Socket == null)
+                    return;
                 Listener.OnSendCallback(this, CurSendpacket, false);
                 Listener.OnException(this, ex);
                 CloseSocket(ex);

@@ -80,6 +80,8 @@ namespace Alvotia.EasySocket.Common.Net
                 {
                     TimerManager.Instance.Remove(_reconnectTimerId);
                     TimerManager.Instance.Remove(_networkBrokenTimerId);
+                    _reconnectTimerId = 0;
+                    _networkBrokenTimerId = 0;
                 }
             }
         }

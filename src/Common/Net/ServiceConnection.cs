@@ -125,7 +125,7 @@ namespace Alvotia.EasySocket.Common.Net
 
         /// <summary>
         /// Dictionary.Add throws if a callback with the same user and packet id is still pending.
-        /// The timer is already registered by then.
+        /// The new timer is removed before that.
         /// </summary>
         private void AddCallBack(ServicePacket pkg, long timeout, Action<object> success, Action<ushort, object> error)
         {
@@ -133,6 +133,7 @@ namespace Alvotia.EasySocket.Common.Net
             string key = GetCallbackKey(pkg.UserId, pkg.Id);
             lock (_callbacks)
             {
+                if (_callbacks.ContainsKey(key)) TimerManager.Instance.Remove(timerid);
                 _callbacks.Add(key, new RequestCallback( timerid, success, error, pkg));
             }
         }
@@ -317,14 +318,15 @@ namespace Alvotia.EasySocket.Common.Net
         }
 
         /// <summary>
-        /// Blocks the calling thread until the success or error callback fires. A nonzero error
-        /// code is thrown as an Exception whose message is the code.
+        /// Blocks the calling thread until the success or error callback fires, unless the command
+        /// has no output type and so no answer. A nonzero error code is thrown as an Exception
+        /// whose message is the code.
         /// </summary>
         private T Request<T>(ServiceFile.Command cmd, object data)
         {
             ushort error0 = 0;
             object ret0 = null;
-            var waithandle = new ManualResetEvent(false);
+            using var waithandle = new ManualResetEvent(false);
             SendPacketAsync(CreateRequestPacket(cmd, data), (object ret) =>
             {
                 ret0 = ret;
@@ -338,7 +340,7 @@ namespace Alvotia.EasySocket.Common.Net
                 });
           
             // There is no wait limit here, so the wait ends only through a callback.
-            waithandle.WaitOne();
+            if (cmd.NeedResponse) waithandle.WaitOne();
             if (error0 != 0)
             {
                 throw new Exception(error0.ToString());

@@ -118,7 +118,8 @@ namespace Alvotia.EasySocket.Common.Net
                 Id = byte.Parse(Attrs["id"], System.Globalization.NumberStyles.HexNumber);
                 Name = Attrs["name"];
                 InputType = Util.GetType(Attrs["input"], Namespaces);
-                string outtype = Attrs["output"];
+                string outtype;
+                Attrs.TryGetValue("output", out outtype);
                 // An empty or missing output means there is no response. OutputType stays null and
                 // NeedResponse is false.
                 if (!string.IsNullOrEmpty(outtype))
@@ -160,7 +161,7 @@ namespace Alvotia.EasySocket.Common.Net
                     // Duplicate command ids within a service keep the first one.
                     if (Commands.ContainsKey(cmd.Id))
                     {
-                        Log.GetLogger("DEF ").WarnFormat("duplicate command {0:X2}/{1}", Id, Name);
+                        Log.GetLogger("DEF ").WarnFormat("duplicate command {0:X2}/{1}", cmd.Id, cmd.Name);
                         continue;
                     }
                     Commands.Add(cmd.Id, cmd);
