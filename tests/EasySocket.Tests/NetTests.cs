@@ -216,6 +216,16 @@ namespace Alvotia.EasySocket.Tests
             Assert.False(manager.Remove(c));
             Assert.Equal(0, manager.GeTypedClientCount("game"));
 
+            // A server that registers again on a new link evicts its old link, whose close then
+            // leaves the new one in place.
+            var d = Accept();
+            manager.Add(d);
+            manager.AddClient(c, Info(102, 2));
+            manager.AddClient(d, Info(102, 2));
+            manager.Remove(c);
+            Assert.Same(d, manager.GetConnection(102));
+            Assert.Same(d, manager.SelectClient("game"));
+
             var clients = new ServiceClientManager();
             AsyncServiceClient Client(string name, string type) =>
                 new AsyncServiceClient(new IPEndPoint(IPAddress.Loopback, 1), new ClientDispatcher(Protocol, typeof(ServerCallbackBase)))
@@ -226,7 +236,11 @@ namespace Alvotia.EasySocket.Tests
             var games = new List<string>();
             clients.EachClient("game", client => games.Add(client.Name));
             Assert.Equal(new List<string> { "g1", "g2" }, games);
+            var newer = Client("g1", "game");
+            clients.AddClient(newer);
             clients.RemoveClient(g1);
+            Assert.Same(newer, clients.GetClient("g1"));
+            clients.RemoveClient(newer);
             Assert.Null(clients.GetClient("g1"));
             clients.DisconnectClients();
 

@@ -165,6 +165,7 @@ namespace Alvotia.EasySocket.Tests
                 Assert.Equal("center7", manager.Server.Name);
                 Assert.True(ServerManager.SendToServer("center", "Echo.Tell", "via link"));
                 Assert.False(ServerManager.SendToServer("nowhere", "Echo.Tell", "lost"));
+                Assert.Null(ServerManager.GetClientConnection("nowhere"));
                 WaitFor(() => Told("via link") && Heard("heard via link"));
                 // A received packet over 1024 bytes goes on whole, as ServiceBase.SendToServer(serverName) sends it.
                 var protocol = new Protocol(new ServiceFile(TestServiceFile));

@@ -39,11 +39,12 @@ namespace Alvotia.EasySocket.Server.Net {
         public void Add(AsyncServiceConnection connection) {
             lock (this) {
                 AsyncServiceConnection oldConnection;
-                // An existing entry with the same id is evicted first. If a different connection
-                // already holds the address, the Dictionary.Add on the address throws.
+                // An existing entry with the same id is evicted first, as ResetConnectionId does. If
+                // a different connection already holds the address, the Dictionary.Add on the
+                // address throws.
                 if (_connectionById.TryGetValue(connection.Id, out oldConnection)) {
-                    _connectionByAddress.Remove(oldConnection.RemoteEndPoint);
-                    _connectionById.Remove(oldConnection.Id);
+                    Remove(oldConnection);
+                    oldConnection.Id = 0;
                 }
 
                 string address = connection.RemoteEndPoint;

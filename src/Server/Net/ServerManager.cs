@@ -72,7 +72,7 @@ namespace Alvotia.EasySocket.Server.Net
 
         public static ServiceConnection GetClientConnection(string serverName)
         {
-            return _instance.Server.ServerClientMgr.GetClient(serverName).Connection;
+            return _instance.Server.ServerClientMgr.GetClient(serverName)?.Connection;
         }
 
         public static AsyncServiceClient GetClient(string serverName)

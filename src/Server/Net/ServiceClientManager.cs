@@ -21,10 +21,11 @@ namespace Alvotia.EasySocket.Server.Net {
 
         public virtual void RemoveClient(AsyncServiceClient client) {
             lock (this) {
-                // The list entry is removed only when the name was mapped.
-                if (_clientByName.Remove(client.Name)) {
-                    _clients.Remove(client);
+                // The name stays mapped to a newer client that took it over.
+                if (Util.GetValueOrDefault(_clientByName, client.Name) == client) {
+                    _clientByName.Remove(client.Name);
                 }
+                _clients.Remove(client);
             }
         }
 
@@ -59,10 +60,9 @@ namespace Alvotia.EasySocket.Server.Net {
 
         public virtual void DisconnectClients() {
             lock (this) {
-                // The keys are copied first so that Disconnect callbacks that remove clients do
-                // not break the enumeration.
-                foreach (var key in _clientByName.Keys.ToList()) {
-                    var client = _clientByName[key];
+                // The list is copied first so that Disconnect callbacks that remove clients do not
+                // break the enumeration; it also holds clients whose name a newer one took over.
+                foreach (var client in _clients.ToList()) {
                     client.Disconnect();
                 }
             }
