@@ -118,6 +118,14 @@ namespace Alvotia.EasySocket.Tests
                 }
                 WaitFor(() => ServerManager.ConnectionMgr.Count == count);
 
+                // A client whose connect callback fails is closed, and the next one is accepted.
+                server.FailNextConnect = true;
+                using (var raw = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 })
+                {
+                    raw.Connect(ServerEndPoint);
+                    Assert.Equal(0, raw.Receive(new byte[4]));
+                }
+
                 var connects = server.Connects;
                 var client = Connect(out var pump);
                 WaitFor(() => server.Connects == connects + 1);
@@ -144,6 +152,13 @@ namespace Alvotia.EasySocket.Tests
                 var disconnects = server.Disconnects;
                 client.Disconnect();
                 WaitFor(() => server.Disconnects == disconnects + 1);
+
+                // A second server on the same port fails to start, and still closes.
+                var second = new TestServer();
+                second.Init(Config.Instance.Server);
+                Assert.ThrowsAny<SocketException>(() => second.Start());
+                second.Close();
+                Assert.True(second.Finished);
             }
             finally
             {

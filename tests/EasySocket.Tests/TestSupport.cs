@@ -159,6 +159,7 @@ namespace Alvotia.EasySocket.Tests
         public int Connects;
         public int Disconnects;
         public bool Finished;
+        public bool FailNextConnect;
         public readonly List<string> Notified = new List<string>();
 
         public override void OnClientPacketReceived(AsyncServiceConnection connection, ServicePacket packet)
@@ -173,7 +174,15 @@ namespace Alvotia.EasySocket.Tests
             return packet.Cmd != Protocol.GetCmdFullId("Echo.Secret");
         }
 
-        public override void OnClientConnected(AsyncServiceConnection connection) => Interlocked.Increment(ref Connects);
+        public override void OnClientConnected(AsyncServiceConnection connection)
+        {
+            if (FailNextConnect)
+            {
+                FailNextConnect = false;
+                throw new InvalidOperationException("connect failed");
+            }
+            Interlocked.Increment(ref Connects);
+        }
 
         public override void OnClientDisconnected(AsyncServiceConnection connection) => Interlocked.Increment(ref Disconnects);
 

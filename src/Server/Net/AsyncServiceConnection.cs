@@ -36,7 +36,8 @@ namespace Alvotia.EasySocket.Server.Net {
         }
 
         /// <summary>
-        /// Runs on an I/O completion thread. Exceptions are logged here rather than rethrown.
+        /// Runs on an I/O completion thread. Exceptions are logged here rather than rethrown, and
+        /// close the connection.
         /// </summary>
         public void OnIoCompleted(object sender, SocketAsyncEventArgs e) {
             try {
@@ -54,6 +55,7 @@ namespace Alvotia.EasySocket.Server.Net {
             } catch (System.Exception ex) {
                 Log.GetLogger("DEF ")
                    .ErrorFormat("OnIoCompleted client socket client err:{0} {1}", ex, ex.StackTrace);
+                CloseSocketByAsyncEvent(e);
             }
         }
 

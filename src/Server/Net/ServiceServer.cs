@@ -254,8 +254,9 @@ namespace Alvotia.EasySocket.Server.Net
             }
             catch (Exception e)
             {
-                // Start errors are only written to the console, and the caller does not see them.
+                // Start errors are written to the console and go on to the caller.
                 Console.WriteLine(e);
+                throw;
             }
         }
 
@@ -286,9 +287,9 @@ namespace Alvotia.EasySocket.Server.Net
 
             bool willRaiseEvent = this.ListenSocket.AcceptAsync(acceptEventArg);
             // When the accept finishes synchronously no Completed event is raised, so it must be
-            // processed inline here. ProcessAccept then calls StartAccept again, so a run of
-            // synchronous accepts goes deeper into the call stack.
-            if (!willRaiseEvent) ProcessAccept(acceptEventArg);
+            // handled inline here, as the event would be. ProcessAccept then calls StartAccept
+            // again, so a run of synchronous accepts goes deeper into the call stack.
+            if (!willRaiseEvent) OnAccpetCompleted(this, acceptEventArg);
         }
 
         /// <summary>
@@ -296,20 +297,26 @@ namespace Alvotia.EasySocket.Server.Net
         /// </summary>
         private void OnAccpetCompleted(object sender, SocketAsyncEventArgs acceptEventArgs)
         {
-            // Only a connected socket goes on to ProcessAccept. In every other case the accept
-            // chain ends here and no new StartAccept is issued.
+            // Only a connected socket goes on to ProcessAccept. A failed accept gives its slot
+            // back and the next accept starts from the thread pool, so that failed synchronous
+            // accepts do not go deeper into the call stack; a closed listen socket ends it.
             Socket socket = acceptEventArgs.AcceptSocket;
 
-            if (socket != null && socket.Connected)
+            try
             {
-                try
+                if (socket != null && socket.Connected)
                 {
                     ProcessAccept(acceptEventArgs);
                 }
-                catch (Exception e)
+                else if (this.ListenSocket != null)
                 {
-                    Console.WriteLine("[Net] Accept error, message: {0}", e.Message);
+                    this._maxAcceptedClients.Release();
+                    System.Threading.Tasks.Task.Run(() => this.StartAccept(acceptEventArgs));
                 }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("[Net] Accept error, message: {0}", e.Message);
             }
         }
 
@@ -343,24 +350,34 @@ namespace Alvotia.EasySocket.Server.Net
                 PacketMaxLen = this.MaxPacketBufferSize,
             };
 
-            // Every accepted client is marked authed at once; no handshake is checked here.
-            client.Authed();
+            try
+            {
+                // Every accepted client is marked authed at once; no handshake is checked here.
+                client.Authed();
 
-            // 包处理对象
-            this.SetConnectionAsyncEventArg(client);
+                // 包处理对象
+                this.SetConnectionAsyncEventArg(client);
 
-            // 回调
-            this.ConnectionMgr.Add(client);
+                // 回调
+                this.ConnectionMgr.Add(client);
 
-            // The client is added before the callback, so the callback can already look it up in
-            // ConnectionMgr.
-            this.OnClientConnected(client);
+                // The client is added before the callback, so the callback can already look it up in
+                // ConnectionMgr.
+                this.OnClientConnected(client);
 
-            // Receive args must be attached before Start, which begins receiving. It comes after
-            // the registration, so a connection that its first packet closes is also unregistered.
-            client.Start();
+                // Receive args must be attached before Start, which begins receiving. It comes after
+                // the registration, so a connection that its first packet closes is also unregistered.
+                client.Start();
 
-            Log.GetLogger("DEF ").InfoFormat("[Net] {0} connected, total:{1}", client.RemoteEndPoint, this.ConnectionMgr.Count);
+                Log.GetLogger("DEF ").InfoFormat("[Net] {0} connected, total:{1}", client.RemoteEndPoint, this.ConnectionMgr.Count);
+            }
+            catch (Exception ex)
+            {
+                // A client that fails here is closed, which gives its slot back, and accepting goes
+                // on.
+                Console.WriteLine("[Net] Accept error, message: {0}", ex.Message);
+                client.Close();
+            }
 
             // Accept the next connection request...
             this.StartAccept(e);
