@@ -55,6 +55,7 @@ namespace Alvotia.EasySocket.Server.Net
             using (Process p = deployProcess)
             {
                 p.Start();
+                p.StandardError.ReadToEnd();
                 p.WaitForExit();
             }
             File.Delete(tmpfile);

@@ -80,6 +80,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             if (response.StatusCode != HttpStatusCode.OK) {
                 Log.GetLogger("DEF ").ErrorFormat("verify{0} HTTP failed", url);
                 error = Error.ErrLoginChannelDown;
+                response.Close();
                 return null;
             }
 
@@ -110,6 +111,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             if (response.StatusCode != HttpStatusCode.OK) {
                 Log.GetLogger("DEF ").ErrorFormat("{0} verify HTTP failed", url);
                 error = Error.ErrLoginChannelDown;
+                response.Close();
                 return null;
             }
 
@@ -147,6 +149,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             if (response.StatusCode != HttpStatusCode.OK) {
                 Log.GetLogger("DEF ").ErrorFormat("{0} verify HTTP failed status={1}", content, response.StatusCode);
                 error = Error.ErrLoginChannelDown;
+                response.Close();
                 return null;
             }
 
