@@ -49,7 +49,7 @@ namespace Alvotia.EasySocket.Common
                 }
             })
             {
-                Log.GetLogger("DEF ").InfoFormat("command:{0} {1}", cmd.Exe, cmd.Args);
+                Log.GetLogger().InfoFormat("command:{0} {1}", cmd.Exe, cmd.Args);
                 process.Start();
 
                 if (inputAction == null)
@@ -70,7 +70,7 @@ namespace Alvotia.EasySocket.Common
                         }
                         catch (Exception e)
                         {
-                            Log.GetLogger("DEF ").ErrorFormat("command:{0} input error:{1}", cmd.Exe, e.Message);
+                            Log.GetLogger().ErrorFormat("command:{0} input error:{1}", cmd.Exe, e.Message);
                         }
                         process.StandardInput.Close();
                     });

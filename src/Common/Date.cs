@@ -61,7 +61,7 @@ namespace Alvotia.EasySocket.Common
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("SetLocalTime failed:" + e.Message);
+                Log.GetLogger().ErrorFormat("SetLocalTime failed:" + e.Message);
             }
 
             return bl;

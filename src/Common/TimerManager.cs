@@ -59,7 +59,7 @@ namespace Alvotia.EasySocket.Common
             // time it was just removed from. Negative periods are not checked.
             if (period == 0)
             {
-                Log.GetLogger("DEF ").ErrorFormat("AddRepeatTimer interval = 0, repeat={0}, timercb={1}", repeat, action.Method.Name);
+                Log.GetLogger().ErrorFormat("AddRepeatTimer interval = 0, repeat={0}, timercb={1}", repeat, action.Method.Name);
                 return 0;
             }
 

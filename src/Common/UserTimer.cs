@@ -54,7 +54,7 @@ namespace Alvotia.EasySocket.Common
             {
                 if (interval == 0)
                 {
-                    Log.GetLogger("DEF ").ErrorFormat("AddRepeatTimer interval = 0, kind={0}, timercb={1}", kind, action.Method.Name);
+                    Log.GetLogger().ErrorFormat("AddRepeatTimer interval = 0, kind={0}, timercb={1}", kind, action.Method.Name);
                     return false;
                 }
                 long id;

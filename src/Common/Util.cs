@@ -376,7 +376,7 @@ namespace Alvotia.EasySocket.Common
         /// <returns></returns>
         public static XElement LoadXmlConfig(string xmlfile)
         {
-            Log.GetLogger("DEF ").InfoFormat("LoadXmlConfig {0}",xmlfile);
+            Log.GetLogger().InfoFormat("LoadXmlConfig {0}",xmlfile);
             if (!File.Exists(xmlfile))
             {
                 throw new InvalidOperationException("Xml file " + xmlfile + " no exists");

@@ -34,7 +34,7 @@ namespace Alvotia.EasySocket.Common.Net
                     var requestcb = con.RemoveCallback(packet);
                     if(requestcb==null)
                     {
-                        Log.GetLogger("DEF ").ErrorFormat("{0} no callback for packet id={1},cmd={2:X4}", con.RemoteEndPoint, packet.Id, packet.Cmd);
+                        Log.GetLogger().ErrorFormat("{0} no callback for packet id={1},cmd={2:X4}", con.RemoteEndPoint, packet.Id, packet.Cmd);
                         return;
                     }
                     if(packet.HasError&&requestcb.Error!=null)
@@ -63,7 +63,7 @@ namespace Alvotia.EasySocket.Common.Net
             catch (Exception ex)
             {
                 var st = ex.InnerException != null ? ex.StackTrace + "\n" + ex.InnerException.StackTrace : ex.StackTrace;
-                Log.GetLogger("DEF ").ErrorFormat("[Dispath] server:{0} exits pgk:{1} cmd:[{2:X4}] StackTrace:{3}, msg:{4}", con.Alias, packet.Id, packet.Cmd, st, ex.Message);
+                Log.GetLogger().ErrorFormat("[Dispath] server:{0} exits pgk:{1} cmd:[{2:X4}] StackTrace:{3}, msg:{4}", con.Alias, packet.Id, packet.Cmd, st, ex.Message);
             }
         }
 

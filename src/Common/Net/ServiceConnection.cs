@@ -55,13 +55,13 @@ namespace Alvotia.EasySocket.Common.Net
             try
             {
                 ServicePacket packet = Protocol.Deserialize(data, offset, size) as ServicePacket;
-                Log.GetLogger("DEF ").InfoFormat("{0} {1}", Alias, packet);
+                Log.GetLogger().InfoFormat("{0} {1}", Alias, packet);
                 EnqueueReceivedQueue(packet);
                 Listener.OnPacketReceived(this,packet);
             }
             catch (Exception ex)
             {
-                Log.GetLogger("DEF ").ErrorFormat("{0} Deserialize error:{1}", Alias, ex.Message);
+                Log.GetLogger().ErrorFormat("{0} Deserialize error:{1}", Alias, ex.Message);
             }
         }
 
@@ -193,7 +193,7 @@ namespace Alvotia.EasySocket.Common.Net
                     TimerManager.Instance.Remove(callback.TimerId);
                     return callback;
                 }
-                Log.GetLogger("DEF ").ErrorFormat("{0} packet:{1} key:{2} cant found request timeouter!!", Alias, pkg,key);
+                Log.GetLogger().ErrorFormat("{0} packet:{1} key:{2} cant found request timeouter!!", Alias, pkg,key);
             }
             return null;
         }
@@ -271,7 +271,7 @@ namespace Alvotia.EasySocket.Common.Net
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").WarnFormat("safe request asyc with error {0}", e.Message);
+                Log.GetLogger().WarnFormat("safe request asyc with error {0}", e.Message);
                 return false;
             }
         }
@@ -292,7 +292,7 @@ namespace Alvotia.EasySocket.Common.Net
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").WarnFormat("safe request asyc with error {0}", e.Message);
+                Log.GetLogger().WarnFormat("safe request asyc with error {0}", e.Message);
                 return false;
             }
         }

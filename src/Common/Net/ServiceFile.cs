@@ -161,7 +161,7 @@ namespace Alvotia.EasySocket.Common.Net
                     // Duplicate command ids within a service keep the first one.
                     if (Commands.ContainsKey(cmd.Id))
                     {
-                        Log.GetLogger("DEF ").WarnFormat("duplicate command {0:X2}/{1}", cmd.Id, cmd.Name);
+                        Log.GetLogger().WarnFormat("duplicate command {0:X2}/{1}", cmd.Id, cmd.Name);
                         continue;
                     }
                     Commands.Add(cmd.Id, cmd);
@@ -196,7 +196,7 @@ namespace Alvotia.EasySocket.Common.Net
                     var id0 = svc.Id;
                     if (Services.ContainsKey(svc.Id))
                     {
-                        Log.GetLogger("DEF ").WarnFormat("duplicate command {0:X2}/{1}", svc.Id, svc.Name);
+                        Log.GetLogger().WarnFormat("duplicate command {0:X2}/{1}", svc.Id, svc.Name);
                         continue;
                     }
                     Services.Add(svc.Id, svc);
@@ -250,7 +250,7 @@ namespace Alvotia.EasySocket.Common.Net
             if (type == typeof(JSONObject))
                 return ServicePacket.BodyType.Json;
 
-            Log.GetLogger("DEF ").ErrorFormat("unsupported type {0}", type.FullName);
+            Log.GetLogger().ErrorFormat("unsupported type {0}", type.FullName);
             return ServicePacket.BodyType.None;
         }
     }

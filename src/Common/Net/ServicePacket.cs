@@ -120,7 +120,7 @@ namespace Alvotia.EasySocket.Common.Net
                 }
                 catch (Exception ex)
                 {
-                    Log.GetLogger("DEF ").InfoFormat("{0} decompress error", ToString());
+                    Log.GetLogger().InfoFormat("{0} decompress error", ToString());
                     Console.WriteLine(ex);
                 }
             }
@@ -145,7 +145,7 @@ namespace Alvotia.EasySocket.Common.Net
                     }
                     catch (Exception e)
                     {
-                        Log.GetLogger("DEF ").ErrorFormat("deserialize into {0} failed: {1}", Cmd, e.Message);
+                        Log.GetLogger().ErrorFormat("deserialize into {0} failed: {1}", Cmd, e.Message);
                     }
                     break;
 
@@ -168,7 +168,7 @@ namespace Alvotia.EasySocket.Common.Net
                         Body = NetworkBitConverter.ToInt32(buf, offset);
                     else if (length == 8)
                         Body = NetworkBitConverter.ToInt64(buf, offset);
-                    else Log.GetLogger("DEF ").Error("invaild Integer type!");
+                    else Log.GetLogger().Error("invaild Integer type!");
                     break;
 
                 case BodyType.String:

@@ -194,7 +194,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error {0}\n{1}", e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error {0}\n{1}", e.Message, e.StackTrace);
                 throw;
             }
             finally
@@ -212,7 +212,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("database connection error {0}\n{1}", e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("database connection error {0}\n{1}", e.Message, e.StackTrace);
                 throw;
             }
         }
@@ -230,13 +230,13 @@ namespace Alvotia.EasySocket.Server.Data
                 else if (this._Connection.State == ConnectionState.Closed)
                 {
                     this._Connection.Open();
-                    Log.GetLogger("DEF ").ErrorFormat("database connection closted, open again!!!!");
+                    Log.GetLogger().ErrorFormat("database connection closted, open again!!!!");
                 }
                 else if (this._Connection.State == ConnectionState.Broken)
                 {
                     this._Connection.Close();
                     this._Connection.Open();
-                    Log.GetLogger("DEF ").ErrorFormat("database connection Broken, open again!!!!");
+                    Log.GetLogger().ErrorFormat("database connection Broken, open again!!!!");
                 }
 
                 return this._Connection;

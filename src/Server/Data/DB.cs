@@ -113,7 +113,7 @@ namespace Alvotia.EasySocket.Server.Data
                 }
                 catch (Exception ex)
                 {
-                    Log.GetLogger("DEF ").WarnFormat("assembly {0} get types failed {1}", assembly, ex.Message);
+                    Log.GetLogger().WarnFormat("assembly {0} get types failed {1}", assembly, ex.Message);
                 }
             }
         }

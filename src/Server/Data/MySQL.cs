@@ -62,7 +62,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
                 throw;
             }
         }
@@ -81,7 +81,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
                 throw;
             }
         }
@@ -94,7 +94,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
                 throw;
             }
         }
@@ -110,7 +110,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
                 throw;
             }
         }
@@ -124,7 +124,7 @@ namespace Alvotia.EasySocket.Server.Data
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
+                Log.GetLogger().ErrorFormat("DB error sql:{0} {1}\n{2}", sql, e.Message, e.StackTrace);
                 throw;
             }
         }

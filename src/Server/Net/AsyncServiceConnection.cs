@@ -53,7 +53,7 @@ namespace Alvotia.EasySocket.Server.Net {
                         "The last operation completed on the socket was not a receive or send");
                 }
             } catch (System.Exception ex) {
-                Log.GetLogger("DEF ")
+                Log.GetLogger()
                    .ErrorFormat("OnIoCompleted client socket client err:{0} {1}", ex, ex.StackTrace);
                 CloseSocketByAsyncEvent(e);
             }
@@ -84,7 +84,7 @@ namespace Alvotia.EasySocket.Server.Net {
                     conn.Socket.Shutdown(SocketShutdown.Send);
                 conn.CloseSocket();
             } catch (System.Exception ex) {
-                Log.GetLogger("DEF ")
+                Log.GetLogger()
                    .ErrorFormat("close client socket client err:{0} {1}", ex, ex.StackTrace);
             }
         }
@@ -111,7 +111,7 @@ namespace Alvotia.EasySocket.Server.Net {
                 // Zero bytes with no error means the peer closed the connection. Any socket error
                 // closes it as well.
                 if (e.BytesTransferred == 0)
-                    Log.GetLogger("DEF ").ErrorFormat("the remote {0}/{1} end has closed the connection",
+                    Log.GetLogger().ErrorFormat("the remote {0}/{1} end has closed the connection",
                                                             Alias, Id);
                 CloseSocketByAsyncEvent(e);
             }

@@ -139,7 +139,7 @@ namespace Alvotia.EasySocket.Server.Net {
                     clients.Remove(connection);
                 }
 
-                Log.GetLogger("DEF ").InfoFormat("remove client {0}/{1} total:{2}",
+                Log.GetLogger().InfoFormat("remove client {0}/{1} total:{2}",
                                                     connection.Alias,
                                                     connection.ServerInfo.Name, _connectionById.Count);
             }
@@ -164,7 +164,7 @@ namespace Alvotia.EasySocket.Server.Net {
                 }
 
                 clients.Add(connection);
-                Log.GetLogger("DEF ").InfoFormat("add client {0}/{1} total:{2}", connection.Alias, info.Name,
+                Log.GetLogger().InfoFormat("add client {0}/{1} total:{2}", connection.Alias, info.Name,
                                                     _connectionById.Count);
             }
         }

@@ -27,7 +27,7 @@ namespace Alvotia.EasySocket.Server.Net
             }
             else
             {
-                Log.GetLogger("DEF ").ErrorFormat("{0} Regist Error：{1}", Connection.Alias, responseArg.Error);
+                Log.GetLogger().ErrorFormat("{0} Regist Error：{1}", Connection.Alias, responseArg.Error);
             }
         }
 
@@ -64,7 +64,7 @@ namespace Alvotia.EasySocket.Server.Net
             FileInfo startupInfo = SearchFile(outdirInfo, (f) => { return f.Name.Equals(exename, StringComparison.InvariantCultureIgnoreCase); });
             if (startupInfo == null)
             {
-                Log.GetLogger("DEF ").Error(exename + " not found");
+                Log.GetLogger().Error(exename + " not found");
                 return;
             }
             Config.Instance.StartupExePath = startupInfo.FullName;
@@ -72,12 +72,12 @@ namespace Alvotia.EasySocket.Server.Net
             Config.AppSettings.DeployTime = Alvotia.EasySocket.Common.Date.FullFormat(DateTime.Now, true);
             Config.AppSettings.ExeMD5 = Util.MD5(zipBytes, false);
             Config.SaveAppSettings();
-            Log.GetLogger("DEF ").Info("StartupExePath=" + startupInfo.FullName);
+            Log.GetLogger().Info("StartupExePath=" + startupInfo.FullName);
         }
 
         public virtual void NotifyShutdown(string response)
         {
-            Log.GetLogger("DEF ").Info("to shutdown");
+            Log.GetLogger().Info("to shutdown");
             Config.LoadAppSettings(false);
             TimerManager.Instance.AddDelay(1000, (data1, data2) =>
             {

@@ -19,7 +19,7 @@ namespace Alvotia.EasySocket.Server.Net
             }
             catch (System.Exception ex)
             {
-                Log.GetLogger("DEF ").ErrorFormat(ex.Message);
+                Log.GetLogger().ErrorFormat(ex.Message);
                 return default(T);
             }
         }

@@ -70,7 +70,7 @@ namespace Alvotia.EasySocket.Server.Net
 
         public void StartClient(ServerClient client)
         {
-            Log.GetLogger("DEF ").InfoFormat("starting client {0} to {1}", client.Name, client.Remote);
+            Log.GetLogger().InfoFormat("starting client {0} to {1}", client.Name, client.Remote);
             ServiceFile serviceFile = new ServiceFile(client.ServiceFile);
             Protocol protocol = new Protocol(serviceFile);
             ClientDispatcher dispatcher = CreateClientDispatcher(client, protocol);

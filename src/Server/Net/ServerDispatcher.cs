@@ -22,7 +22,7 @@ namespace Alvotia.EasySocket.Server.Net
                 ServiceConnection userCnn = Server.GetConnection(packet.UserId);
                 if (userCnn == null)
                 {
-                    Log.GetLogger("DEF ").ErrorFormat("[Handler] server:{0} exits pgk:{1} cmd:[{2:X4}] player:{3} not find", connection.Alias, packet.Id, packet.Cmd, packet.UserId);
+                    Log.GetLogger().ErrorFormat("[Handler] server:{0} exits pgk:{1} cmd:[{2:X4}] player:{3} not find", connection.Alias, packet.Id, packet.Cmd, packet.UserId);
                     return;
                 }
                 callback.UserConnection = userCnn;
@@ -45,7 +45,7 @@ namespace Alvotia.EasySocket.Server.Net
                     else
                     {
                         // error
-                        Log.GetLogger("DEF ").ErrorFormat("[Cached] server:{0} exits pgk:{1} cmd:[{2:X4}] plyer:{3} not find", connection.Alias, packet.Id, packet.Cmd, packet.UserId);
+                        Log.GetLogger().ErrorFormat("[Cached] server:{0} exits pgk:{1} cmd:[{2:X4}] plyer:{3} not find", connection.Alias, packet.Id, packet.Cmd, packet.UserId);
                     }
                 }
             }
@@ -111,7 +111,7 @@ namespace Alvotia.EasySocket.Server.Net
 
                 if (!Server.BeforeDispath(connection, packet))
                 {
-                    Log.GetLogger("DEF ").ErrorFormat("Dispath::Request invalid command 0X{0:X4} before authed, remote:{1}", packet.Cmd, connection.RemoteEndPoint);
+                    Log.GetLogger().ErrorFormat("Dispath::Request invalid command 0X{0:X4} before authed, remote:{1}", packet.Cmd, connection.RemoteEndPoint);
                     ResponseErrToConnction(connection, packet, 6, "can not send command before authed");
                     return;
                 }
@@ -144,7 +144,7 @@ namespace Alvotia.EasySocket.Server.Net
             catch (Exception ex)
             {
                 string trace = ex.InnerException != null ? ex.StackTrace + "\n" + ex.InnerException.StackTrace : ex.StackTrace;
-                Log.GetLogger("DEF ").ErrorFormat("Dispatch:{0} exception:{1} StackTrace:{2}", packet, ex.Message, trace);
+                Log.GetLogger().ErrorFormat("Dispatch:{0} exception:{1} StackTrace:{2}", packet, ex.Message, trace);
 
                 ResponseErrToConnction(connection, packet, 18, ex.Message);
             }

@@ -226,7 +226,7 @@ namespace Alvotia.EasySocket.Server.Net
             try
             {
                 // Reads LocalEndPoint and MaxConnections, so Init must have run first.
-                Log.GetLogger("DEF ").InfoFormat("[Net] server start {0} maxconnections:{1} ClusterId:{2}", this.LocalEndPoint, this.MaxConnections, this.ServerConfig.Cluster.Id);
+                Log.GetLogger().InfoFormat("[Net] server start {0} maxconnections:{1} ClusterId:{2}", this.LocalEndPoint, this.MaxConnections, this.ServerConfig.Cluster.Id);
 
                 this.ListenSocket = new Socket(this.LocalEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 this.ListenSocket.Bind(this.LocalEndPoint);
@@ -327,7 +327,7 @@ namespace Alvotia.EasySocket.Server.Net
             {
                 // Reached when the pool is empty. The connection is then started without receive
                 // args.
-                Log.GetLogger("DEF ").ErrorFormat("[Net] remote:{0} get read AsyncEventArgs error, connect count:{1}!!!", connection.RemoteEndPoint, this.ConnectionMgr.Count);
+                Log.GetLogger().ErrorFormat("[Net] remote:{0} get read AsyncEventArgs error, connect count:{1}!!!", connection.RemoteEndPoint, this.ConnectionMgr.Count);
 
                 return;
             }
@@ -369,7 +369,7 @@ namespace Alvotia.EasySocket.Server.Net
                 // the registration, so a connection that its first packet closes is also unregistered.
                 client.Start();
 
-                Log.GetLogger("DEF ").InfoFormat("[Net] {0} connected, total:{1}", client.RemoteEndPoint, this.ConnectionMgr.Count);
+                Log.GetLogger().InfoFormat("[Net] {0} connected, total:{1}", client.RemoteEndPoint, this.ConnectionMgr.Count);
             }
             catch (Exception ex)
             {
@@ -440,7 +440,7 @@ namespace Alvotia.EasySocket.Server.Net
             if (this.ConnectionMgr.Remove(client))
                 this.OnClientDisconnected(client);
 
-            Log.GetLogger("DEF ").InfoFormat("[Net] {0} disconnected, total:{1}", client.Alias, this.ConnectionMgr.Count);
+            Log.GetLogger().InfoFormat("[Net] {0} disconnected, total:{1}", client.Alias, this.ConnectionMgr.Count);
         }
 
         public virtual void OnPacketReceived(IConnection connection, IPacket packet)
@@ -463,7 +463,7 @@ namespace Alvotia.EasySocket.Server.Net
         public void OnSendCallback(IConnection connection, IPacket packet, bool isSuccess)
         {
             ServicePacket sp = packet as ServicePacket;
-            if (sp != null && !isSuccess) Log.GetLogger("DEF ").InfoFormat("[Net] {0} send {1} faild!", (connection as Connection).Alias, packet);
+            if (sp != null && !isSuccess) Log.GetLogger().InfoFormat("[Net] {0} send {1} faild!", (connection as Connection).Alias, packet);
         }
 
         #endregion
@@ -515,13 +515,13 @@ namespace Alvotia.EasySocket.Server.Net
                     {
                         // One bad packet is logged at Debug level and skipped, so the loop goes
                         // on.
-                        Log.GetLogger("DEF ").Debug(e.Message + e.StackTrace);
+                        Log.GetLogger().Debug(e.Message + e.StackTrace);
                     }
                 }
 
                 // This only logs; what Enqueue does once the queue is full depends on
                 // ShmPacketPool.
-                if (this._shmPacketPool.IsFull()) Log.GetLogger("DEF ").ErrorFormat("[Net] shm Packet Pool is Full: " + this._shmPacketPool.Count);
+                if (this._shmPacketPool.IsFull()) Log.GetLogger().ErrorFormat("[Net] shm Packet Pool is Full: " + this._shmPacketPool.Count);
 
                 // 处理相关的事件
                 this.ProcEvents();
@@ -558,7 +558,7 @@ namespace Alvotia.EasySocket.Server.Net
             }
             catch (Exception e)
             {
-                Log.GetLogger("DEF ").Debug(e.Message + e.StackTrace);
+                Log.GetLogger().Debug(e.Message + e.StackTrace);
             }
         }
 

@@ -65,7 +65,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
         /// throws for are not caught and reach the caller as exceptions.
         /// </summary>
         public string Request(string url, string content, out Error error) {
-            Log.GetLogger("DEF ").InfoFormat("third party channel verify {0}: {1}", url, content);
+            Log.GetLogger().InfoFormat("third party channel verify {0}: {1}", url, content);
             // 创建post请求
             var request = (HttpWebRequest) System.Net.WebRequest.Create(url);
             request.Method = "POST";
@@ -78,7 +78,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             // This branch only covers non-200 codes that GetResponse returns without throwing,
             // such as other 2xx codes.
             if (response.StatusCode != HttpStatusCode.OK) {
-                Log.GetLogger("DEF ").ErrorFormat("verify{0} HTTP failed", url);
+                Log.GetLogger().ErrorFormat("verify{0} HTTP failed", url);
                 error = Error.ErrLoginChannelDown;
                 response.Close();
                 return null;
@@ -89,7 +89,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
                 result = sr.ReadToEnd();
             }
 
-            Log.GetLogger("DEF ").InfoFormat("verify result {0}", result);
+            Log.GetLogger().InfoFormat("verify result {0}", result);
             error = Error.None;
             return result;
         }
@@ -99,7 +99,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
         /// whole header collection rather than being merged into it.
         /// </summary>
         public virtual string Request(string url, out Error error, WebHeaderCollection headers = null) {
-            Log.GetLogger("DEF ").InfoFormat("third party channel verify URL:{0}", url);
+            Log.GetLogger().InfoFormat("third party channel verify URL:{0}", url);
             // 创建get
             var request = (HttpWebRequest) System.Net.WebRequest.Create(url);
             if (headers != null) {
@@ -109,7 +109,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             var response = (HttpWebResponse) request.GetResponse();
 
             if (response.StatusCode != HttpStatusCode.OK) {
-                Log.GetLogger("DEF ").ErrorFormat("{0} verify HTTP failed", url);
+                Log.GetLogger().ErrorFormat("{0} verify HTTP failed", url);
                 error = Error.ErrLoginChannelDown;
                 response.Close();
                 return null;
@@ -120,7 +120,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
                 result = sr.ReadToEnd();
             }
 
-            Log.GetLogger("DEF ").DebugFormat("{0} verify result {1}", url, result);
+            Log.GetLogger().DebugFormat("{0} verify result {1}", url, result);
             error = Error.None;
             return result;
         }
@@ -131,7 +131,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
         /// </summary>
         protected virtual JSONObject Post(string url, string content, out Error error,
                                           string contentType = "application/json", int timeOutSeconds = 10) {
-            Log.GetLogger("DEF ").InfoFormat("verify {0}: {1}", url, content);
+            Log.GetLogger().InfoFormat("verify {0}: {1}", url, content);
             error = Error.None;
 
             // 创建post请求
@@ -147,7 +147,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
             var response = (HttpWebResponse) request.GetResponse();
 
             if (response.StatusCode != HttpStatusCode.OK) {
-                Log.GetLogger("DEF ").ErrorFormat("{0} verify HTTP failed status={1}", content, response.StatusCode);
+                Log.GetLogger().ErrorFormat("{0} verify HTTP failed status={1}", content, response.StatusCode);
                 error = Error.ErrLoginChannelDown;
                 response.Close();
                 return null;
@@ -158,7 +158,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
                 result = sr.ReadToEnd();
             }
 
-            Log.GetLogger("DEF ").InfoFormat("verify result {0}", result);
+            Log.GetLogger().InfoFormat("verify result {0}", result);
 
             // The second argument -2 is passed through to the JSONObject parser unchanged.
             return new JSONObject(result, -2);
