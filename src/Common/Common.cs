@@ -156,12 +156,12 @@ namespace Alvotia.EasySocket.Common
 		/// </summary>
 		private int AcsmAddPattern( byte[] pat)
 		{
-			if (_AcsmHandle.AcsmPatterns.Count >= 40000)
+			if (_AcsmHandle.AcsmPatterns.Count >= Acsm.MaxPatterns)
 			{
-				Log.GetLogger().ErrorFormat("added patterns reach MAX_PATTERN {0}", 40000);
+				Log.GetLogger().ErrorFormat("added patterns reach MAX_PATTERN {0}", Acsm.MaxPatterns);
 				return -1;
 			}
-			var len = pat.Length > 127 ? 127 : pat.Length;
+			var len = pat.Length > Acsm.MaxKeywordLen - 1 ? Acsm.MaxKeywordLen - 1 : pat.Length;
 			var buf = new byte[len];
 			var n = Utf8Punc.StringFilter(buf, pat, len, 0);
 			if (n != 0)
@@ -200,9 +200,9 @@ namespace Alvotia.EasySocket.Common
 			}
 			// Root transitions that are missing are pointed back at the root. BuildDfa's
 			// fail-chain loop depends on this to end, because the root never answers -1.
-			for (var i = 0; i < 256; i++)
+			for (var i = 0; i < Acsm.AlphabetSize; i++)
 			{
-				if (_AcsmHandle.AcsmStateTable[0].NextState[i] == -1)
+				if (_AcsmHandle.AcsmStateTable[0].NextState[i] == Acsm.AcsmFailState)
 				{
 					_AcsmHandle.AcsmStateTable[0].NextState[i] = 0;
 				}
@@ -226,10 +226,10 @@ namespace Alvotia.EasySocket.Common
 			int FSi = 0, n, m;
 			var q = new Queue();
 
-			for (n = 0; n < 256; n++)
+			for (n = 0; n < Acsm.AlphabetSize; n++)
 			{
 				m = _AcsmHandle.AcsmStateTable[0].NextState[n];
-				if (m != -1 && m != 0)
+				if (m != Acsm.AcsmFailState && m != 0)
 				{
 					q.Enqueue(m);
 					_AcsmHandle.AcsmStateTable[m].FailState = 0;
@@ -239,15 +239,15 @@ namespace Alvotia.EasySocket.Common
 			while (q.Count > 0)
 			{
 				i = (int)q.Dequeue();
-				for (n = 0; n < 256; n++)
+				for (n = 0; n < Acsm.AlphabetSize; n++)
 				{
 					m = _AcsmHandle.AcsmStateTable[i].NextState[n];
-					if (m != -1)
+					if (m != Acsm.AcsmFailState)
 					{
 						q.Enqueue(m);
 						FSi = _AcsmHandle.AcsmStateTable[i].FailState;
 						int fsm;
-						while ((fsm = _AcsmHandle.AcsmStateTable[FSi].NextState[n]) == -1)
+						while ((fsm = _AcsmHandle.AcsmStateTable[FSi].NextState[n]) == Acsm.AcsmFailState)
 						{
 							FSi = _AcsmHandle.AcsmStateTable[FSi].FailState;
 						}
@@ -284,7 +284,7 @@ namespace Alvotia.EasySocket.Common
 			while (n > 0)
 			{
 				var index = _AcsmHandle.AcsmStateTable[state].NextState[pat[k]];
-				if (index == -1)
+				if (index == Acsm.AcsmFailState)
 				{
 					break;
 				}
@@ -319,10 +319,10 @@ namespace Alvotia.EasySocket.Common
 		private int AcsmSearch(byte[] tx, int n)
 		{
 			int curState;
-			var output = new byte[1000];
-			if (n > 1000)
+			var output = new byte[Acsm.MaxStrBuffer];
+			if (n > Acsm.MaxStrBuffer)
 			{
-				Log.GetLogger().ErrorFormat("checked string is too long(MAX_STR_BUFFER=%u)", 1000);
+				Log.GetLogger().ErrorFormat("checked string is too long(MAX_STR_BUFFER=%u)", Acsm.MaxStrBuffer);
 				return -1;
 			}
 
@@ -394,14 +394,14 @@ namespace Alvotia.EasySocket.Common
 		{
 			int curState;
 			var result = 0;
-			var outbuf1 = new byte[1000];
-			var outbuf2 = new byte[1000];
-			var outbuf3 = new byte[1000];
+			var outbuf1 = new byte[Acsm.MaxStrBuffer];
+			var outbuf2 = new byte[Acsm.MaxStrBuffer];
+			var outbuf3 = new byte[Acsm.MaxStrBuffer];
 
 			var stateTable = _AcsmHandle.AcsmStateTable;
-			if (n > 1000)
+			if (n > Acsm.MaxStrBuffer)
 			{
-				Log.GetLogger().ErrorFormat("checked string is too long(MAX_MSG_LEN=%u)", 1000);
+				Log.GetLogger().ErrorFormat("checked string is too long(MAX_MSG_LEN=%u)", Acsm.MaxStrBuffer);
 				return -1;
 			}
 

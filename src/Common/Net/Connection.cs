@@ -21,7 +21,7 @@ namespace Alvotia.EasySocket.Common.Net
         private int _cachedReceivedLen = 0;
         private int _cachedPkgExpectedLen = 0;
 
-        private readonly int HeadLenSize = 4;
+        private readonly int HeadLenSize = Constant.PacketHeadLenLen;
         /// <summary>
         /// Packet ids cycle through 1..0xFFFF.
         /// </summary>
@@ -31,11 +31,11 @@ namespace Alvotia.EasySocket.Common.Net
         /// Length includes the 4-byte prefix itself; anything outside [PacketMinLen, PacketMaxLen]
         /// makes GetPacketLen throw, which closes the connection.
         /// </summary>
-        public int PacketMinLen = 17;
+        public int PacketMinLen = Constant.PacketMinLen;
 
-        public int PacketMaxLen = 20 * 1024 * 1024; // 20M
+        public int PacketMaxLen = Constant.PacketMaxLen;
 
-        public int ReceiveBuffSize = 8 * 1024; // 8K
+        public int ReceiveBuffSize = Constant.ReceiveBuffSize;
 
         /// <summary>
         /// Holds a partial packet across receive calls; grows for a large packet and shrinks back
@@ -263,8 +263,7 @@ namespace Alvotia.EasySocket.Common.Net
 
             if (packet_len < PacketMinLen || packet_len > PacketMaxLen)
             {
-                var ex = new ApplicationException(string.Format(format, packet_len, 17, 20971520));
-                throw ex;
+                throw new ApplicationException(string.Format(format, packet_len, Constant.PacketMinLen, Constant.PacketMaxLen));
             }
 
             return packet_len;

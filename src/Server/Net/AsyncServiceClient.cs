@@ -36,7 +36,7 @@ namespace Alvotia.EasySocket.Server.Net {
         /// <summary>
         /// Read only when a connection is created, so a change affects later connections only.
         /// </summary>
-        public int ReceiveBufferSize = 8192;
+        public int ReceiveBufferSize = ServiceServer.DefaultReceiveBufferSize;
 
         public virtual void OnNetworkBroken(IConnection connection) {
             if (Server != null) {

@@ -1,6 +1,7 @@
 using System;
 using Alvotia.EasySocket.Common;
 using Alvotia.EasySocket.Common.Net;
+using EasySocket.Common.Net;
 
 namespace Alvotia.EasySocket.Server.Net
 {
@@ -112,14 +113,14 @@ namespace Alvotia.EasySocket.Server.Net
                 if (!Server.BeforeDispath(connection, packet))
                 {
                     Log.GetLogger().ErrorFormat("Dispath::Request invalid command 0X{0:X4} before authed, remote:{1}", packet.Cmd, connection.RemoteEndPoint);
-                    ResponseErrToConnction(connection, packet, 6, "can not send command before authed");
+                    ResponseErrToConnction(connection, packet, ErrorCodes.IsNotAuthed, "can not send command before authed");
                     return;
                 }
 
                 ServiceCommandHandler handler = command.Handler as ServiceCommandHandler;
                 if (handler == null || handler.Method == null)
                 {
-                    ResponseErrToConnction(connection, packet, 19, string.Format("can not find command: 0X{0:X4} handler", packet.Cmd));
+                    ResponseErrToConnction(connection, packet, ErrorCodes.NotFindPkgHandler, string.Format("can not find command: 0X{0:X4} handler", packet.Cmd));
                     return;
                 }
 
@@ -146,7 +147,7 @@ namespace Alvotia.EasySocket.Server.Net
                 string trace = ex.InnerException != null ? ex.StackTrace + "\n" + ex.InnerException.StackTrace : ex.StackTrace;
                 Log.GetLogger().ErrorFormat("Dispatch:{0} exception:{1} StackTrace:{2}", packet, ex.Message, trace);
 
-                ResponseErrToConnction(connection, packet, 18, ex.Message);
+                ResponseErrToConnction(connection, packet, ErrorCodes.RuntimeException, ex.Message);
             }
         }
     }
