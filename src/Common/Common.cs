@@ -415,7 +415,6 @@ namespace Alvotia.EasySocket.Common
 			//---直接匹配模式---
 			curState = 0;
 			var len = 0;
-			var j = 0;
 			for (var i = 0; i < n; i++)
 			{
 				// Skipping '-' lets a full-width letter, padded to three bytes, match as a single
@@ -493,15 +492,14 @@ namespace Alvotia.EasySocket.Common
 			}
 
 			//---其它类型---
-			j = 0;
-			len = j + n;
+			len = n;
 			curState = 0;
 			for (var i = 0; i < len; i++)
 			{
 				// Letters, digits, '+' and '-' are skipped here, so this pass matches patterns
 				// made of other characters (such as CJK bytes) even when letters or punctuation
 				// sit between them.
-				if (Utf8Punc.IS_ASCII_ALPHA_OR_NUMBER(outbuf3[i]) || outbuf3[i] == 43 || outbuf3[i] == 43 || outbuf3[i] == 45)
+				if (Utf8Punc.IS_ASCII_ALPHA_OR_NUMBER(outbuf3[i]) || outbuf3[i] == '+' || outbuf3[i] == '-')
 					continue;
 				curState = stateTable[curState].NextState[outbuf3[i]];
 				if (stateTable[curState].LongestPatternIndex != -1)
@@ -510,7 +508,7 @@ namespace Alvotia.EasySocket.Common
 					var pos = i;
 					for (var k = 0; k < m;)
 					{
-						if (!(Utf8Punc.IS_ASCII_ALPHA_OR_NUMBER(outbuf3[pos]) || (outbuf3[pos] == 43) || (outbuf3[pos] == 45)) || (outbuf3[pos] == '*'))
+						if (!(Utf8Punc.IS_ASCII_ALPHA_OR_NUMBER(outbuf3[pos]) || (outbuf3[pos] == '+') || (outbuf3[pos] == '-')) || (outbuf3[pos] == '*'))
 						{
 							outbuf3[pos] = (byte)'*';
 							k++;
@@ -870,8 +868,7 @@ namespace Alvotia.EasySocket.Common
 			{
 				//全角转半角
 
-				byte cc = 0x00;
-				cc = (byte)(p.Sbc[0] & 0x0F);
+				byte cc = (byte)(p.Sbc[0] & 0x0F);
 				dest = (ushort)(cc << 12);
 				cc = (byte)(p.Sbc[1] & 0x3F);
 				dest = (ushort)(dest | (cc << 6));
@@ -892,7 +889,7 @@ namespace Alvotia.EasySocket.Common
 		{
 			for (int i = 0; i < 256; i++)
 			{
-				if (i >= (int)'a' && i <= (int)'z')
+				if (i >= 'a' && i <= 'z')
 				{
 					Xlatcase[i] = (byte)char.ToUpper((char)i);
 				}
@@ -1132,9 +1129,7 @@ namespace Alvotia.EasySocket.Common
 			{
 				ILog logger;
 				if (_loggers.TryGetValue(name, out logger)) return logger;
-				if (_loggers.TryGetValue(name, out logger)) return logger;
-				var l = CreateLogger(name);
-				return _loggers[name] = l;
+				return _loggers[name] = CreateLogger(name);
 			}
 
 		}

@@ -96,12 +96,11 @@ namespace Alvotia.EasySocket.Common.Net
         /// The dispatch itself is deferred, so handlers run on the ProcessPackets thread and not on
         /// the receive thread.
         /// </summary>
-        public void OnPacketReceived(IConnection connection, IPacket packet1)
+        public void OnPacketReceived(IConnection connection, IPacket packet)
         {
             QueueAction(() =>
             {
-                var packet = packet1 as ServicePacket;
-                Client.Dispatcher.Dispath(connection as ServiceConnection, packet);
+                Client.Dispatcher.Dispath(connection, packet);
             });
         }
 

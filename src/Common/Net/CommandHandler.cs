@@ -41,8 +41,7 @@ namespace Alvotia.EasySocket.Common.Net
         {
             try
             {
-                object[] p = new[] {packet.Body};
-                Method.Invoke(Processor, p);
+                Method.Invoke(Processor, new[] {packet.Body});
             }
             catch (TargetInvocationException ex)
             {
@@ -139,37 +138,36 @@ namespace Alvotia.EasySocket.Common.Net
         {
             try
             {
-                object p1 =0;
+                object result =0;
                 response = null;
 
                 switch (ParameterType)
                 {
                     case ParameterTypes.None:
-                        p1 = Method.Invoke(Processor, null);
+                        result = Method.Invoke(Processor, null);
                         break;
                     case ParameterTypes.OnlyRequest:
-                        object[] p2 = new[] {packet.Body};
-                        p1 = Method.Invoke(Processor, p2);
+                        result = Method.Invoke(Processor, new[] {packet.Body});
                         break;
                     case ParameterTypes.OnlyResponse:
                         // An out parameter is written back into the argument array by
-                        // MethodInfo.Invoke, so the response is read from p3[0] afterwards.
-                        object[] p3 = new object[1];
-                        p1 = Method.Invoke(Processor, p3);
-                        response = p3[0];
+                        // MethodInfo.Invoke, so the response is read from responseArgs[0] afterwards.
+                        object[] responseArgs = new object[1];
+                        result = Method.Invoke(Processor, responseArgs);
+                        response = responseArgs[0];
                         break;
                     case ParameterTypes.BothRequestResponse:
                         // The response slot comes first and the request second, matching the order
                         // Prepare checks.
-                        object[] p4 = new object[2] { null,packet.Body};
-                        p1 = Method.Invoke(Processor, p4);
-                        response = p4[0];
+                        object[] args = new object[2] { null,packet.Body};
+                        result = Method.Invoke(Processor, args);
+                        response = args[0];
                         break;
                 }
               
-                // The unboxing cast needs p1 to be a boxed ushort, which the return-type check in
-                // Prepare guarantees.
-                return (ushort) p1;
+                // The unboxing cast needs result to be a boxed ushort, which the return-type check
+                // in Prepare guarantees.
+                return (ushort) result;
             }
             catch (TargetInvocationException ex)
             {

@@ -334,8 +334,6 @@ namespace Alvotia.EasySocket.Common.Net
             {
                 OnDisconnectedHandler(this);
             }
-
-            string msg = exception != null ? exception.Message : "null";
         }
 
         private class SendBuffer

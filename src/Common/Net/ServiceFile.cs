@@ -186,14 +186,13 @@ namespace Alvotia.EasySocket.Common.Net
                 }
                 Timeout = GetTimeout(Attrs);
                 // The root timeout, e.g. none given -> 12000.
-                long timeout = Timeout != InvalidTimeout ? Timeout : DefaultTimeout;
+                long rootTimeout = Timeout != InvalidTimeout ? Timeout : DefaultTimeout;
 
                 foreach (XElement svcElem in element.Elements("service"))
                 {
                     var svc = new Service(Namespaces);
                     svc.Read(svcElem);
-                    long timeout2 = svc.Timeout != InvalidTimeout ? svc.Timeout : timeout;
-                    var id0 = svc.Id;
+                    long serviceTimeout = svc.Timeout != InvalidTimeout ? svc.Timeout : rootTimeout;
                     if (Services.ContainsKey(svc.Id))
                     {
                         Log.GetLogger().WarnFormat("duplicate command {0:X2}/{1}", svc.Id, svc.Name);
@@ -203,14 +202,12 @@ namespace Alvotia.EasySocket.Common.Net
                     foreach (KeyValuePair<byte, Command> cmdPair in svc.Commands)
                     {
                         var cmd = cmdPair.Value;
-                        var cmdId = cmd.Id;
                         // Service id in the high byte, command id in the low byte, e.g. service
                         // 0x01 and command 0x02 give 0x0102.
-                        ushort fullId = (ushort)((id0 << 8) + cmdId);
+                        ushort fullId = (ushort)((svc.Id << 8) + cmd.Id);
                         var fullName = svc.Name + '.' + cmd.Name;
                         var fullInfo = string.Format("[{0:X4}]{1}", fullId, fullName);
-                        long timeout3 = cmd.Timeout != InvalidTimeout ? cmd.Timeout : timeout2;
-                        cmd.Timeout = timeout3;
+                        cmd.Timeout = cmd.Timeout != InvalidTimeout ? cmd.Timeout : serviceTimeout;
                         cmd.ServiceId = svc.Id;
                         cmd.ServiceName = svc.Name;
                         cmd.FullId = fullId;

@@ -214,8 +214,7 @@ namespace Alvotia.EasySocket.Common.Net
             if (BodyCompress) flag |= (byte)Flag.CompressBit;
             headbuffer[18] = flag;
 
-            List<ArraySegment<byte>> result = new List<ArraySegment<byte>>(){ new ArraySegment<byte>(headbuffer), new ArraySegment<byte>(BodyBuffer) };
-            return result;
+            return new List<ArraySegment<byte>>(){ new ArraySegment<byte>(headbuffer), new ArraySegment<byte>(BodyBuffer) };
         }
 
         public byte[] SerializeBody(out bool compress)
@@ -248,18 +247,15 @@ namespace Alvotia.EasySocket.Common.Net
                     case BodyType.Integer:
                         if (Body is short)
                         {
-                            var tmp1 = (short)Body;
-                            bodyBuffer = BitConverter.GetBytes(tmp1);
+                            bodyBuffer = BitConverter.GetBytes((short)Body);
                         }
                         else if (Body is int)
                         {
-                            var tmp2 = (int)Body;
-                            bodyBuffer = BitConverter.GetBytes(tmp2);
+                            bodyBuffer = BitConverter.GetBytes((int)Body);
                         }
                         else if (Body is long)
                         {
-                            var tmp3 = (long)Body;
-                            bodyBuffer = BitConverter.GetBytes(tmp3);
+                            bodyBuffer = BitConverter.GetBytes((long)Body);
                         }
                         else
                         {
