@@ -286,8 +286,7 @@ namespace Alvotia.EasySocket.Server.Data
         public static Elasticsearch.Net.ElasticLowLevelClient Get(string name = null)
         {
             // A new client is built on every call, sharing the named configuration.
-            var es=new Elasticsearch.Net.ElasticLowLevelClient(GetConfig(name).Config);
-            return es;
+            return new Elasticsearch.Net.ElasticLowLevelClient(GetConfig(name).Config);
         }
 
         public static string GetIndex(string name = null)

@@ -27,7 +27,7 @@ namespace Alvotia.EasySocket.Server.Data
                         return _command;
                     _command.Dispose();
                 }
-                _command = (MySqlCommand)((MySqlConnection)Connection).CreateCommand();
+                _command = ((MySqlConnection)Connection).CreateCommand();
                 return _command;
             }
         }
@@ -149,8 +149,7 @@ namespace Alvotia.EasySocket.Server.Data
 
         protected override IDbConnection _CreateConnection(string connectionString)
         {
-            var connection = new MySqlConnection(connectionString);
-            return connection;
+            return new MySqlConnection(connectionString);
         }
 
         protected override IDbDataAdapter _CreateDataAdaptar(IDbCommand cmd)

@@ -35,11 +35,11 @@ namespace Alvotia.EasySocket.Server.Net
         {
             string tmpfile = Path.GetTempPath() + Guid.NewGuid().ToString();
             using (FileStream fileStream = File.Create(tmpfile))
-            using (BinaryWriter writer = new System.IO.BinaryWriter(fileStream))
+            using (BinaryWriter writer = new BinaryWriter(fileStream))
             {
                 writer.Write(zipBytes);
             }
-            string outdir = Path.Combine(Config.AppSettings.DeployDir, Alvotia.EasySocket.Common.Date.FullFormat2(DateTime.Now, false));
+            string outdir = Path.Combine(Config.AppSettings.DeployDir, Date.FullFormat2(DateTime.Now, false));
             DirectoryInfo outdirInfo = Directory.CreateDirectory(outdir);
 
             Process deployProcess = new Process();
@@ -69,7 +69,7 @@ namespace Alvotia.EasySocket.Server.Net
             }
             Config.Instance.StartupExePath = startupInfo.FullName;
             Config.AppSettings.StartupExePath = startupInfo.FullName;
-            Config.AppSettings.DeployTime = Alvotia.EasySocket.Common.Date.FullFormat(DateTime.Now, true);
+            Config.AppSettings.DeployTime = Date.FullFormat(DateTime.Now, true);
             Config.AppSettings.ExeMD5 = Util.MD5(zipBytes, false);
             Config.SaveAppSettings();
             Log.GetLogger().Info("StartupExePath=" + startupInfo.FullName);
@@ -96,7 +96,7 @@ namespace Alvotia.EasySocket.Server.Net
                 if (client == null) continue;
                 client.Remote.Number = server.Number;
                 client.Name = server.Name;
-                client.Remote.Address = new System.Net.IPEndPoint(Alvotia.EasySocket.Common.Util.DNS(server.InHost, System.Net.Sockets.AddressFamily.InterNetwork), server.Port);
+                client.Remote.Address = new System.Net.IPEndPoint(Util.DNS(server.InHost, System.Net.Sockets.AddressFamily.InterNetwork), server.Port);
                 client.Enable = true;
 
                 ServerManager.Instance.Server.StartClient(client);

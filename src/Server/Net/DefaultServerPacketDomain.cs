@@ -51,7 +51,7 @@ namespace Alvotia.EasySocket.Server.Net
                 ExHost = config.ExHost,
                 Port = config.Port,
                 Capacity = config.MaxClient,
-                StartAt = Alvotia.EasySocket.Common.Date.UnixTimestamp(servMgr.StartedAt),
+                StartAt = Date.UnixTimestamp(servMgr.StartedAt),
                 ExeMD5 = servMgr.ExeMD5,
                 ConfigMD5 = servMgr.Configversion,
                 Detail = "Server.xml：" + Config.AppSettings.ServerVersion

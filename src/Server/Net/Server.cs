@@ -64,8 +64,7 @@ namespace Alvotia.EasySocket.Server.Net
 
         protected virtual ClientDispatcher CreateClientDispatcher(ServerClient client, Protocol protocol)
         {
-            ClientDispatcher dispatcher = new ClientDispatcher(protocol, typeof(ServerCallbackBase));
-            return dispatcher;
+            return new ClientDispatcher(protocol, typeof(ServerCallbackBase));
         }
 
         public void StartClient(ServerClient client)

@@ -44,11 +44,10 @@ namespace Alvotia.EasySocket.Server.Net {
         /// </summary>
         public AsyncServiceClient GetClient(string name, int clusterId) {
             lock (this) {
-				var client = _clients.Find (l => {
+				return _clients.Find (l => {
 					var connection = l.Connection as AsyncServiceConnection;
 					return l.Name == name && connection.ServerInfo.Cluster.Id == clusterId;
 				});
-                return client;
             }
         }
 

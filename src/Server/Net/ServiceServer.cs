@@ -475,8 +475,7 @@ namespace Alvotia.EasySocket.Server.Net
         /// <returns>The <see cref="ServerDispatcher"/>.</returns>
         protected virtual ServerDispatcher CreateServerDispatcher()
         {
-            ServerDispatcher dispatcher = new ServerDispatcher(this.Protocol, this);
-            return dispatcher;
+            return new ServerDispatcher(this.Protocol, this);
         }
 
         /// <summary>
@@ -486,8 +485,7 @@ namespace Alvotia.EasySocket.Server.Net
         /// <returns></returns>
         protected override ClientDispatcher CreateClientDispatcher(ServerClient client, Protocol protocol)
         {
-            ServerClientDispatcher dispatcher = new ServerClientDispatcher(protocol, this);
-            return dispatcher;
+            return new ServerClientDispatcher(protocol, this);
         }
 
         /// <summary>

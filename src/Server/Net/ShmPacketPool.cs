@@ -28,8 +28,7 @@ namespace Alvotia.EasySocket.Server.Net {
 
         public void Enqueue(AsyncServiceConnection item, Common.Net.ServicePacket packet) {
             lock (_pool) {
-                var packet2 = new ShmPacket(item, packet);
-                _pool.Enqueue(packet2);
+                _pool.Enqueue(new ShmPacket(item, packet));
             }
         }
 
