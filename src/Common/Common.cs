@@ -1027,7 +1027,7 @@ namespace Alvotia.EasySocket.Common
 				var res = new RestResponse();
 				res.Status = response.Status;
 				// When no body was read, Data is null, so callers must check it.
-				res.Data = response.Text != null ? new JSONObject(response.Text, -2, false, false) : null;
+				res.Data = response.Text != null ? new JSONObject(response.Text) : null;
 				action(res);
 			}, url, bytes, method, request =>
 			{
@@ -1085,7 +1085,7 @@ namespace Alvotia.EasySocket.Common
 			error = null;
 			httpWebRequest.Abort();
 			httpWebResponse.Close();
-			return new JSONObject(retString, -2, false, false);
+			return new JSONObject(retString);
 		}
 	}
 

@@ -181,7 +181,7 @@ namespace Alvotia.EasySocket.Common.Net
 
                 case BodyType.Json:
                     string jsonstring = System.Text.Encoding.UTF8.GetString(buf, offset, size);
-                    Body = new JSONObject(jsonstring, -2, false, false);
+                    Body = new JSONObject(jsonstring);
                     break;
 
                 default:

@@ -160,8 +160,7 @@ namespace Alvotia.EasySocket.Server.ThirdPartyChannel {
 
             Log.GetLogger().InfoFormat("verify result {0}", result);
 
-            // The second argument -2 is passed through to the JSONObject parser unchanged.
-            return new JSONObject(result, -2);
+            return new JSONObject(result);
         }
     }
 }
