@@ -3,8 +3,8 @@ using Alvotia.EasySocket.Common;
 
 namespace Alvotia.EasySocket.Server.Net {
     /// <summary>
-    /// Describes a linked server to connect to. RestartWait is presumably in milliseconds, and -1
-    /// in RestartTimes presumably means no limit.
+    /// Describes a linked server to connect to. RestartWait is in milliseconds, and -1 in
+    /// RestartTimes means no limit.
     /// </summary>
     public class ServerClient {
         public class Server {
