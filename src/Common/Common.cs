@@ -106,8 +106,7 @@ namespace Alvotia.EasySocket.Common
 		public int DirtyReplace(byte[] msgBytes)
 		{
 			if (_AcsmHandle == null) return -1; 
-			var count = AcsmPatternReplace(msgBytes, msgBytes.Length);
-	        return count;
+			return AcsmPatternReplace(msgBytes, msgBytes.Length);
 		}
 		
 		/// <summary>

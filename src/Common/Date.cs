@@ -372,8 +372,7 @@ namespace Alvotia.EasySocket.Common
         public static DateTime GetNewTime(this DateTime dateTime, int dayoffeset, int hour, int mimute, int second)
         {
             DateTime d1 = DayStart(dateTime, dayoffeset);
-            DateTime d = new DateTime(d1.Year, d1.Month, d1.Day, hour, mimute, second, dateTime.Kind);
-            return d;
+            return new DateTime(d1.Year, d1.Month, d1.Day, hour, mimute, second, dateTime.Kind);
         }
 
         /// <summary>

@@ -52,8 +52,7 @@ namespace Alvotia.EasySocket.Common
             using (var compressedStream = new MemoryStream(buff, offeset, size))
             using (var zipStream = new Ionic.Zlib.DeflateStream(compressedStream, Ionic.Zlib.CompressionMode.Decompress))
             {
-                var data = ReadBytes(zipStream);
-                return data;
+                return ReadBytes(zipStream);
             }
         }
 
@@ -439,8 +438,7 @@ namespace Alvotia.EasySocket.Common
         /// <returns></returns>
         public static T GetRank<T, TV>(IEnumerable<T> container, TV v0, Func<T, TV> func) where TV : IComparable
         {
-            T target;
-            target = default(T);
+            T target = default(T);
             foreach (var v in container)
             {
                 if (v0.CompareTo(func(v)) < 0)
@@ -555,7 +553,7 @@ namespace Alvotia.EasySocket.Common
             var json = new JSONObject(jsonStr);
             foreach (var item in json.list)
             {
-                list.Add((double)item.n);
+                list.Add(item.n);
             }
             return list;
         }
@@ -584,7 +582,7 @@ namespace Alvotia.EasySocket.Common
             var list = new List<float>();
             foreach (var item in json.list)
             {
-                list.Add((float)item.f);
+                list.Add(item.f);
             }
             return list;
         }

@@ -56,10 +56,9 @@ namespace Alvotia.EasySocket.Server.Data
                 Directory.CreateDirectory(logDir);
             }
 
-            DateTime date;
             // Midnight of tomorrow; the first flush fires five minutes after it and then every
             // five minutes.
-            date = DateTime.Parse(DateTime.Now.AddDays(1).ToString("yyyy-MMMM-dd"));
+            DateTime date = DateTime.Parse(DateTime.Now.AddDays(1).ToString("yyyy-MMMM-dd"));
             long nextMidnight = Date.UnixTimestamp(date) + DelayMilliSeconds;
             TimerManager.Instance.AddRepeatTimer(nextMidnight, -1, DelayMilliSeconds, FlushTimerOut);
         }
@@ -187,9 +186,8 @@ namespace Alvotia.EasySocket.Server.Data
         {
             if (_maxFileLength == -1)
                 return string.Format("{0}/{1}.game.{2}.{3}", _logDir, _gameId, prefix, DateTime.Now.ToString("yyyy-MM-dd"));
-            string name = string.Format("{0}/{1}.game.{2}.{3}.{4}", _logDir, _gameId,
+            return string.Format("{0}/{1}.game.{2}.{3}.{4}", _logDir, _gameId,
                 prefix, num, DateTime.Now.ToString("yyyy-MM-dd"));
-            return name;
         }
 
         void FlushTimerOut(object data1 = null, object data2 = null)
