@@ -151,7 +151,8 @@ namespace Alvotia.EasySocket.Common.Net
                         break;
                     case ParameterTypes.OnlyResponse:
                         // An out parameter is written back into the argument array by
-                        // MethodInfo.Invoke, so the response is read from responseArgs[0] afterwards.
+                        // MethodInfo.Invoke, so the response is read from responseArgs[0]
+                        // afterwards.
                         object[] responseArgs = new object[1];
                         result = Method.Invoke(Processor, responseArgs);
                         response = responseArgs[0];
