@@ -76,19 +76,10 @@ namespace Alvotia.EasySocket.Common
                     });
                 }
 
-                // Stderr is drained on another task while stdout is read, so a process that writes a
-                // lot to stderr does not stall.
-                var error = Task.Run(() =>
-                {
-                    if (errorAction != null)
-                    {
-                        errorAction(process.StandardError);
-                    }
-                    else
-                    {
-                        process.StandardError.ReadToEnd();
-                    }
-                });
+                // Stderr is drained into a buffer on another task while stdout is read, so a process
+                // that writes a lot to stderr does not stall.
+                var error = new MemoryStream();
+                var drain = Task.Run(() => process.StandardError.BaseStream.CopyTo(error));
 
                 if (commands.Any())
                 {
@@ -113,7 +104,15 @@ namespace Alvotia.EasySocket.Common
                     }
                 }
 
-                error.GetAwaiter().GetResult();
+                // The error action reads the buffered stderr on this thread once stdout is consumed,
+                // the last stage first.
+                drain.GetAwaiter().GetResult();
+                if (errorAction != null)
+                {
+                    error.Position = 0;
+                    errorAction(new StreamReader(error, Encoding.UTF8));
+                }
+
                 process.WaitForExit();
             }
         }

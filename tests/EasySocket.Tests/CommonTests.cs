@@ -100,13 +100,14 @@ namespace Alvotia.EasySocket.Tests
                 new Command { Exe = "sort" },
                 new Command { Exe = "sh", Args = "-c \"tr a-z A-Z; echo done >&2\"" }
             };
+            int? errorThread = null;
             Command.ExeCommands(commands, r => output = r.ReadToEnd(), w => w.Write("b\na\n"), r =>
             {
-                var text = r.ReadToEnd();
-                lock (commands) error += text;
+                error += r.ReadToEnd();
+                errorThread = Environment.CurrentManagedThreadId;
             });
             Assert.Equal("A\nB\n", output);
-            Assert.Equal("done\n", error);
+            Assert.Equal(("done\n", Environment.CurrentManagedThreadId), (error, errorThread));
             Assert.Empty(commands);
 
             // Much stderr, read or not, and a later stage that exits early stall no stage.
